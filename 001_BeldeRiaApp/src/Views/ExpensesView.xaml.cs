@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace BeldeRia.App.Views;
+
+public partial class ExpensesView : UserControl
+{
+    /// <summary>
+    /// Only loads the XAML markup; this view has no code-behind logic.
+    /// </summary>
+    public ExpensesView() { InitializeComponent(); }
+}

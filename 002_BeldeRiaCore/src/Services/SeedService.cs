@@ -117,6 +117,9 @@ public static class SeedService
         foreach (var (name, color) in DefaultExpenseCategories)
             db.ExpenseCategories.Add(new ExpenseCategory { Name = L.T(name), Color = color });
 
+        // The shop's default cash account, which takes cash until others are added.
+        db.Accounts.Add(new Account { Name = L.T("الخزنة"), Type = AccountType.Cash, CreatedAt = DateTime.Now });
+
         // Admin role gets no permission list, only IsSystem and a 100% discount cap.
         var adminRole = new Role { Name = L.T(DefaultRoles[0]), IsSystem = true, MaxDiscountPercent = 100 };
         db.Roles.Add(adminRole);

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Text.Json;
+using BeldeRia.Core.Localization;
 
 namespace BeldeRia.Core.Services;
 
@@ -14,9 +15,15 @@ public sealed record OnlineKaratPrice(string Karat, decimal SellPrice, decimal B
 /// <summary>Fetches and parses the live gold price board.</summary>
 public static partial class OnlinePriceService
 {
+    /// <summary>
+    /// The price site's address, from the setting "PriceSiteUrl" (runs and tests point it at a
+    /// stand-in on this machine); the live site by default.
+    /// </summary>
+    private static string SiteUrl => AppSettings.Get("PriceSiteUrl", "https://goldbullioneg.com").TrimEnd('/');
+
     // The Egyptian price page.
     public static string SourceUrl
-        => "https://goldbullioneg.com/%d8%a3%d8%b3%d8%b9%d8%a7%d8%b1-%d8%a7%d9%84%d8%b0%d9%87%d8%a8/";
+        => SiteUrl + "/%d8%a3%d8%b3%d8%b9%d8%a7%d8%b1-%d8%a7%d9%84%d8%b0%d9%87%d8%a8/";
 
     /// <summary>
     /// One client is shared by every request for the life of the process.
@@ -42,13 +49,13 @@ public static partial class OnlinePriceService
     /// The site's AJAX endpoint that returns the karat price table
     /// (action=get_karat_prices, selectedCountryCode, metalType=gold + a per-session nonce).
     /// </summary>
-    private static string AjaxUrl => "https://goldbullioneg.com/wp-admin/admin-ajax.php";
+    private static string AjaxUrl => SiteUrl + "/wp-admin/admin-ajax.php";
 
     /// <summary>
     /// Only the six Gulf codes have a slug; any other market throws KeyNotFoundException.
     /// </summary>
     private static string CountryPageUrl(string market)
-        => "https://goldbullioneg.com/gold-price-" + CountryPages[market] + "/";
+        => SiteUrl + "/gold-price-" + CountryPages[market] + "/";
 
     // Gulf market code → country page slug.
     private static readonly Dictionary<string, string> CountryPages = new()
@@ -93,6 +100,46 @@ public static partial class OnlinePriceService
         }
         catch (JsonException) { }
         return null;
+    }
+
+    /// <summary>
+    /// جلب أسعار السوق من الموقع: مصر من صفحة الأسعار، ودول الخليج من صفحة الدولة (أو من
+    /// طلب AJAX بالـ nonce اللي في الصفحة لو الصفحة نفسها من غير أسعار).
+    /// أي فشل (لا اتصال، رد غير ناجح، لا أسعار) يصير InvalidOperationException برسالة للمستخدم.
+    /// </summary>
+    public static async Task<List<OnlineKaratPrice>> FetchAsync(string marketCode)
+    {
+        List<OnlineKaratPrice> list;
+        try
+        {
+            if (marketCode == "EG")
+                list = Parse(await GetPageAsync(SourceUrl).ConfigureAwait(false));
+            else
+            {
+                var page = await GetPageAsync(CountryPageUrl(marketCode)).ConfigureAwait(false);
+                list = ParseCountryPage(page);
+                // الصفحة من غير أسعار: الجدول بييجي من طلب AJAX بالـ nonce اللي فيها
+                if (list.Count == 0 && ExtractNonce(page) is { } nonce
+                    && await FetchCountryTableAsync(marketCode, nonce, default).ConfigureAwait(false) is { } table)
+                    list = ParseCountryPage(table);
+            }
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            throw new InvalidOperationException(L.T("تعذر الاتصال بموقع أسعار الذهب — تأكد من اتصال الإنترنت")
+                + " (" + ex.Message + ")");
+        }
+        if (list.Count == 0)
+            throw new InvalidOperationException(L.T("لم يتم العثور على أسعار في صفحة الموقع — جرّب لاحقاً أو أدخل الأسعار يدوياً"));
+        return list;
+    }
+
+    private static async Task<string> GetPageAsync(string url)
+    {
+        using var response = await Http.GetAsync(url).ConfigureAwait(false);
+        if (!response.IsSuccessStatusCode)
+            throw new InvalidOperationException(L.F("موقع أسعار الذهب رد بخطأ ({0})", (int)response.StatusCode));
+        return await response.Content.ReadAsStringAsync().ConfigureAwait(false);
     }
 
     // The per-session AJAX nonce embedded in the page.

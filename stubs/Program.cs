@@ -9,6 +9,8 @@ if (args.Length < 2 || !int.TryParse(args[1], out var port))
 }
 Func<StubRequest, StubResponse>? handler = args[0] switch
 {
+    "price-site" when args.Length > 2 => PriceSite.Handler(File.ReadAllLines(args[2])),
+    "license-server" => LicenseServer.Handle,
     _ => null,
 };
 if (handler == null)

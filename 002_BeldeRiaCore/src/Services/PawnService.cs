@@ -203,9 +203,9 @@ public static class PawnService
         var karat = db.Karats.First(k => k.Id == p.KaratId);
         // إدخال في المخزون: تكلفة الغرام هي المبلغ المدفوع للعميل (من غير الرسوم).
         InventoryService.AddMovement(db, karat, p.Weight, MovementReason.PawnForfeit,
-            unitCost: p.Weight > 0 ? p.Amount / p.Weight : 0,
-            sourceType: "pawn", sourceId: p.Id,
-            note: L.F("رهن {0} — {1}", p.Number, p.CustomerName) + (string.IsNullOrWhiteSpace(notes) ? "" : " — " + notes!.Trim()));
+            costPerGram: p.Weight > 0 ? p.Amount / p.Weight : 0,
+            refType: "pawn", refId: p.Id,
+            notes: L.F("رهن {0} — {1}", p.Number, p.CustomerName) + (string.IsNullOrWhiteSpace(notes) ? "" : " — " + notes!.Trim()));
 
         p.Status = PawnStatus.Forfeited;
         p.ClosedAt = DateTime.Now;

@@ -163,7 +163,7 @@ public static class DemoDataService
             // leaves each invoice fully paid.
             var calc = PricingEngine.Calculate(line.Input with { GrossWeight = it.GrossWeight, StonesWeight = it.StonesWeight }, tax);
             req.Lines.Add(line);
-            req.PaidCash = calc.LineTotal;   // دفعة كاملة
+            req = new InvoiceRequest { CustomerName = req.CustomerName, CustomerPhone = req.CustomerPhone, Lines = req.Lines, PaidCash = calc.LineTotal };   // دفعة كاملة
             SalesService.CreateInvoice(req);
         }
         // فاتورة شراء كسر مستقلة
@@ -196,6 +196,3 @@ public static class DemoDataService
         ExpenseService.AddExpense(new Expense { CategoryId = C(L.T("ضيافة")).Id, Amount = 350, Date = DateTime.Today, Description = L.T("ضيافة العملاء") });
     }
 }
-
-/// <summary>رصيد عربون عميل في عيار معيّن: الوزن وعدد القطع والعدد.</summary>
-public sealed record DepositBalance(string CustomerName, string CustomerPhone, string KaratName, decimal Weight, int Pieces, int Count);

@@ -133,7 +133,7 @@ public static class ShiftService
         // Gold differences that PricingEngine.Weight brings to zero are not posted as movements.
         if (postGoldDiff)
             foreach (var k in goldNow.Where(k => k.Diff != null && PricingEngine.Weight(k.Diff.Value) != 0))
-                InventoryService.AddMovement(db, karatsNow[k.Id], k.Diff!.Value, MovementReason.Adjustment, reference: "Shift", refId: snap.Id,
+                InventoryService.AddMovement(db, karatsNow[k.Id], k.Diff!.Value, MovementReason.Adjustment, refType: "Shift", refId: snap.Id,
                     notes: L.F("جرد الوردية #{0}: النظام {1:N3} — الفعلي {2:N3}", number, k.Expected, k.Counted));
 
         Services.AuditService.Add(db, L.T("تقفيل وردية"), L.F("#{0} — فرق الخزنة {1:N2} — {2} عيار اتجرد", number, snap.CashDiff, goldNow.Count));

@@ -191,7 +191,7 @@ public static class SupplierLedgerService
             m.AccountId = AccountService.Pick(db, accountId, method);
             // The balance check runs before anything is saved. This way a refused payment leaves
             // no ledger move behind.
-            if (kind == "payment" && m.AccountId is { } payId && !AppSettings.GetBool("AccAllowNegative"))
+            if (kind == "payment" && m.AccountId is { } payId && !AppSettings.GetBool("AccAllowNegative", false))
             {
                 var cur = AccountService.Balances(db).GetValueOrDefault(payId);
                 if (cur - amount < 0)
@@ -287,7 +287,7 @@ public static class SupplierLedgerService
             // DeliverGold applies.
             if (m.Kind == "gold_in" && m.Weight > karat.StockWeight + 0.0005m)
                 throw new InvalidOperationException(L.F("الرصيد الحالي لعيار {0} هو {1:N3} جم فقط", karat.Name, karat.StockWeight));
-            InventoryService.AddMovement(db, karat, -m.Weight, MovementReason.Adjust, null, null,
+            InventoryService.AddMovement(db, karat, -m.Weight, MovementReason.Adjustment, null, null,
                 "SupplierMove", m.Id, L.F("حذف حركة مورد: {0} — {1}", KindName(m.Kind), s.Name));
         }
         // This runs for every kind, so any account entry tied to this move is reversed.

@@ -31,6 +31,11 @@ public abstract class TestDb : IDisposable
         Assert.Null(AuthService.Login("admin", "secret1"));
     }
 
+    /// <summary>The shop's default cash account, made at setup.</summary>
+    protected static int Cash => AccountService.Default(Entities.PaymentMethod.Cash)!.Value;
+    protected static decimal Bal(int accountId) => AccountService.Balances()[accountId];
+    protected static Entities.Karat Karat(string name) { using var db = Db.Create(); return db.Karats.Single(k => k.Name == name); }
+
     public void Dispose()
     {
         Session.End();

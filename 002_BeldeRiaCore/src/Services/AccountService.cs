@@ -100,12 +100,11 @@ public static class AccountService
     };
 
     /// <summary>Stages the invoice's money: each paid method into its account, in for a sale and
-    /// out for a purchase.</summary>
+    /// out for a purchase (SalesService stores a purchase's payout as negative Paid* amounts).</summary>
     public static void PostInvoice(DahabDbContext db, Invoice invoice,
         int? cash, int? card, int? transfer, int? tamara, int? tabby)
     {
         var kind = invoice.Type == InvoiceType.Purchase ? "purchase" : "sale";
-        var sign = kind == "purchase" ? -1m : 1m;
         foreach (var (amount, accountId, method) in new[]
         {
             (invoice.PaidCash, cash, PaymentMethod.Cash), (invoice.PaidCard, card, PaymentMethod.Card),
@@ -114,7 +113,7 @@ public static class AccountService
         })
         {
             if (amount == 0 || Pick(db, accountId, method) is not int id) continue;
-            Move(db, id, sign * amount, kind, "invoice", invoice.Id, invoice.Number, invoice.CreatedAt);
+            Move(db, id, amount, kind, "invoice", invoice.Id, invoice.Number, invoice.CreatedAt);
         }
     }
 

@@ -269,7 +269,7 @@ public static class EInvoiceService
     /// بيتم بعدين من الطابور.</summary>
     public static TaxDoc Issue(DahabDbContext db, Invoice inv, string kind, string? number = null, string reason = "")
     {
-        if (inv.Type != InvoiceType.Sell) throw new InvalidOperationException(L.T("فواتير البيع بس هي اللي بتتبعت للضرايب"));
+        if (inv.Type != InvoiceType.Sale) throw new InvalidOperationException(L.T("فواتير البيع بس هي اللي بتتبعت للضرايب"));
         TaxDoc? reference = null;
         if (kind == "invoice")
         {

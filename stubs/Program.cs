@@ -9,6 +9,8 @@ if (args.Length < 2 || !int.TryParse(args[1], out var port))
 }
 Func<StubRequest, StubResponse>? handler = args[0] switch
 {
+    "zatca" when args.Length >= 4 => new ZatcaStandIn(args[2], args[3]).Handle, // <CSID binarySecurityToken> <secret>
+    "eta" when args.Length >= 4 => new EtaStandIn(args[2], args[3]).Handle,     // <client id> <client secret>
     _ => null,
 };
 if (handler == null)

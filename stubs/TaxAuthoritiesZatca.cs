@@ -63,7 +63,8 @@ public sealed class ZatcaStandIn(string csid, string secret)
             bool valid;
             try
             {
-                valid = key != null && key.VerifyData(Convert.FromBase64String(hash), Convert.FromBase64String(signature),
+                // The signature covers the invoice hash the document states.
+                valid = key != null && key.VerifyData(Convert.FromBase64String(digest), Convert.FromBase64String(signature),
                     HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
             }
             catch (FormatException) { valid = false; }

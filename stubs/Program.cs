@@ -11,6 +11,8 @@ Func<StubRequest, StubResponse>? handler = args[0] switch
 {
     "price-site" when args.Length > 2 => PriceSite.Handler(File.ReadAllLines(args[2])),
     "license-server" => LicenseServer.Handle,
+    "zatca" when args.Length >= 4 => new ZatcaStandIn(args[2], args[3]).Handle, // <CSID binarySecurityToken> <secret>
+    "eta" when args.Length >= 4 => new EtaStandIn(args[2], args[3]).Handle,     // <client id> <client secret>
     _ => null,
 };
 if (handler == null)

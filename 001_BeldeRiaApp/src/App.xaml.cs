@@ -84,7 +84,7 @@ public partial class App : Application
         // Closing the licence window without a true result ends the program before setup or login.
         if (!LicenseManager.CanUse)
         {
-            var lic = new LicenseWindow(firstRun: true);
+            var lic = new LicenseWindow(blocking: true);
             if (lic.ShowDialog() != true)
             {
                 Shutdown();

@@ -24,7 +24,7 @@ public static class LabelPrinter
     {
         "40x20"  => (40, 20),
         "72x13"  => (72, 13),   // dumbbell tail for rings and chains
-        "custom" => (Math.Clamp(AppSettings.LabelWidthMm, 15, 120), Math.Clamp(AppSettings.LabelHeightMm, 8, 80)),
+        "custom" => ((double)Math.Clamp(AppSettings.LabelWidthMm, 15, 120), (double)Math.Clamp(AppSettings.LabelHeightMm, 8, 80)),
         _        => (50, 25),
     };
     /// <summary>

@@ -239,11 +239,11 @@ public static class PrintService
             : inv.Type switch
             {
                 InvoiceType.Sale => L.T("فاتورة بيع"),
-                InvoiceType.Buy => L.T("إيصال شراء ذهب"),
+                InvoiceType.Purchase => L.T("إيصال شراء ذهب"),
                 _ => L.T("فاتورة استبدال"),
             };
         // A void invoice keeps its title, with the void marker appended.
-        return inv.Status == InvoiceStatus.Void ? title + L.T(" (ملغاة)") : title;
+        return inv.Status == InvoiceStatus.Voided ? title + L.T(" (ملغاة)") : title;
     }
 
     /// <summary>صفوف عرض إجماليات الفاتورة.</summary>
@@ -582,8 +582,8 @@ public static class PrintService
         Row(info,
             Plain(L.T("البائع"), fg: Soft, border: thinB, padding: cell),
             Plain(inv.UserName, border: thinB, padding: cell),
-            Plain(inv.Type == InvoiceType.Buy ? L.T("رقم الهوية") : "", fg: Soft, border: thinB, padding: cell),
-            Plain(inv.Type == InvoiceType.Buy ? inv.CustomerNationalId ?? "" : "", border: thinB, padding: cell));
+            Plain(inv.Type == InvoiceType.Purchase ? L.T("رقم الهوية") : "", fg: Soft, border: thinB, padding: cell),
+            Plain(inv.Type == InvoiceType.Purchase ? inv.CustomerNationalId ?? "" : "", border: thinB, padding: cell));
         info.Margin = new Thickness(0, 0, 0, 12);
         doc.Blocks.Add(info);
 
@@ -755,7 +755,7 @@ public static class PrintService
             });
         // A returned pawn prints as a redemption receipt. This one flag switches the title, the
         // extra rows, the terms text and the signature line.
-        bool back = p.Status == PawnStatus.Returned;
+        bool back = p.Status == PawnStatus.Redeemed;
         doc.Blocks.Add(Band((back ? L.T("إيصال استرداد رهن") : L.T("إيصال رهن ذهب")) + " — " + p.KindName,
             13, Ink, Brushes.White, 4));
 
@@ -775,7 +775,7 @@ public static class PrintService
         InfoRow(L.T("المبلغ المستلم"), Num.Money(p.Amount) + cur, bold: true);
         // The administrative kind always shows its fee row, even at zero. Other kinds show a
         // buy-back difference only when the fee is positive.
-        if (p.Kind == PawnKind.Administrative) InfoRow(L.T("الرسوم الإدارية"), Num.Money(p.Fee) + cur);
+        if (p.Kind == PawnKind.Fee) InfoRow(L.T("الرسوم الإدارية"), Num.Money(p.Fee) + cur);
         else if (p.Fee > 0) InfoRow(L.T("فرق إعادة الشراء"), Num.Money(p.Fee) + cur);
         if (p.DueDate is { } due)
             InfoRow(L.T("آخر ميعاد للاسترداد"), "\u200E" + due.ToString("yyyy/MM/dd"), bold: true);
@@ -795,7 +795,7 @@ public static class PrintService
 
         var terms = back
             ? L.T("تم استلام الذهب الموضح أعلاه بالكامل وبنفس الوزن، وسداد المبلغ المستحق.")
-            : p.Kind == PawnKind.Administrative
+            : p.Kind == PawnKind.Fee
                 ? L.T("يُسترد الذهب بسداد المبلغ المستلم والرسوم الإدارية قبل آخر ميعاد. بعد الميعاد يحق للمحل التصرف في الذهب.")
                 : L.T("يُسترد الذهب بإعادة شرائه بالسعر المتفق عليه قبل آخر ميعاد. بعد الميعاد يحق للمحل التصرف في الذهب.");
         doc.Blocks.Add(new Paragraph(new Run(terms))

@@ -106,7 +106,7 @@ internal static partial class SmokeRunner
             {
                 CustomerName = L.IsEnglish ? "Mona Adel" : "منى عادل",
                 CustomerPhone = "01055554444",
-                Kind = DepositKind.Customer,
+                Kind = DepositKind.Repair,
                 KaratId = k21.Id,
                 Weight = 9.75m,
                 Pieces = 1,
@@ -120,7 +120,7 @@ internal static partial class SmokeRunner
             {
                 CustomerName = L.IsEnglish ? "Hany Samir" : "هاني سمير",
                 CustomerPhone = "01277778888",
-                Kind = DepositKind.WorkshopScrap,
+                Kind = DepositKind.Safekeeping,
                 KaratId = k21.Id,
                 Weight = 42.3m,
                 Pieces = 4,
@@ -141,7 +141,7 @@ internal static partial class SmokeRunner
             {
                 CustomerName = L.IsEnglish ? "Samy Fawzy" : "سامي فوزي",
                 CustomerPhone = "01033334444",
-                Kind = PawnKind.Customer,
+                Kind = PawnKind.Fee,
                 KaratId = k21.Id,
                 Weight = 15.2m,
                 Description = L.IsEnglish ? "Two bangles" : "غويشتين",
@@ -149,25 +149,25 @@ internal static partial class SmokeRunner
                 Fee = 1500m,
                 DueDate = DateTime.Today.AddMonths(2)
             };
-            PawnService.Create(pm1);
+            PawnService.Create(pm1, null);
 
             var pm2 = new Pawn
             {
                 CustomerName = L.IsEnglish ? "Nadia Ali" : "نادية علي",
                 CustomerPhone = "01066667777",
-                Kind = PawnKind.WorkshopScrap,
+                Kind = PawnKind.BuyBack,
                 KaratId = k21.Id,
                 Weight = 8m,
                 Description = L.IsEnglish ? "Chain" : "سلسلة",
                 Amount = 36000m,
                 DueDate = DateTime.Today
             };
-            PawnService.Create(pm2);
+            PawnService.Create(pm2, null);
 
             var pm3 = new Pawn
             {
                 CustomerName = L.IsEnglish ? "Omar Said" : "عمر سعيد",
-                Kind = PawnKind.Customer,
+                Kind = PawnKind.Fee,
                 KaratId = k21.Id,
                 Weight = 3m,
                 Description = L.IsEnglish ? "Ring" : "خاتم",
@@ -175,9 +175,9 @@ internal static partial class SmokeRunner
                 Fee = 300m,
                 DueDate = DateTime.Today.AddDays(10)
             };
-            var closed = PawnService.Create(pm3);
+            var closed = PawnService.Create(pm3, null);
             // Paid 12,000 principal plus the 300 fee: 12,300.
-            PawnService.Redeem(closed.Id, 12300m);
+            PawnService.Redeem(closed.Id, 12300m, null);
             AppSettings.RequireIdForBuy = true;
             AppSettings.RfidEnabled = true;
             AppSettings.TabbyEnabled = true;
@@ -243,11 +243,11 @@ internal static partial class SmokeRunner
 
         try
         {
-            var invs = SalesService.GetRecent();
+            var invs = SalesService.GetRecent(20);
             // First throws when there is no sale, so the whole receipt step fails. A buy receipt
             // is optional.
             var sale = invs.First(i => i.Type == InvoiceType.Sale);
-            var buy = invs.FirstOrDefault(i => i.Type == InvoiceType.Buy);
+            var buy = invs.FirstOrDefault(i => i.Type == InvoiceType.Purchase);
             RenderInvoice(SalesService.GetInvoice(sale.Id), "80mm", 1100, Path.Combine(outDir, "00r-receipt.png"));
             RenderInvoice(SalesService.GetInvoice(sale.Id), "A4", 1123, Path.Combine(outDir, "00r-a4.png"));
             if (buy is not null) RenderInvoice(SalesService.GetInvoice(buy.Id), "80mm", 800,
@@ -506,7 +506,7 @@ internal static partial class SmokeRunner
                     rv.SelectedReport = r;
                     Pump();
                     // Every report is selected so each one loads, but only three are shot.
-                    if (r.Kind is ReportKind.Karats or ReportKind.Cashiers or ReportKind.Safe)
+                    if (r.Kind is ReportKind.SalesByKarat or ReportKind.SalesBySeller or ReportKind.CashClosing)
                         Save(w, Path.Combine(outDir, $"{++n:00}-report-{r.Kind}.png"));
                 }
                 Log("reports ok");
@@ -517,7 +517,7 @@ internal static partial class SmokeRunner
         // Dialogs
         foreach (var (name, build) in new (string, Func<System.Windows.Window>)[]
         {
-            ("piece", () => new PieceWindow()),
+            ("piece", () => new PieceWindow(null)),
             ("stock-count", () => new StockWindow("count")),
             ("approval", () => new ApprovalWindow("خصم 25% على المصنعية — الحد المسموح لك 10%", _ => true)),
             ("login", () => new LoginWindow()),
@@ -565,7 +565,7 @@ internal static partial class SmokeRunner
                 Log($"barcode decode {format}: {(CameraScanWindow.Decode(bmp) == code ? "ok" : "FAIL " + CameraScanWindow.Decode(bmp))}");
             }
 
-            var pieceDlg = new PieceWindow { Left = 0, Top = 0 };
+            var pieceDlg = new PieceWindow(null) { Left = 0, Top = 0 };
             pieceDlg.Show();
             Pump();
             var pvm = (PieceEditViewModel)pieceDlg.DataContext;
@@ -628,24 +628,24 @@ internal static partial class SmokeRunner
             foreach (var q in new[] { "", piece.Barcode, person, L.IsEnglish ? "invoices" : "فواتير" })
             {
                 var hits = QuickSearchWindow.Search(vm, q);
-                Log($"quick search «{q}»: {hits.Count} — {string.Join(", ", hits.GroupBy(h => h.Group).Select(g => g.Key + " " + g.Count()))}");
+                Log($"quick search «{q}»: {hits.Count} — {string.Join(", ", hits.GroupBy(h => h.Kind).Select(g => g.Key + " " + g.Count()))}");
             }
-            // Group names go through L.T, so the match works in either language. With no hit,
+            // Kind names go through L.T, so the match works in either language. With no hit,
             // nothing opens and the log shows the page unchanged.
-            QuickSearchWindow.Search(vm, piece.Barcode).FirstOrDefault(h => h.Group == L.T("قطعة"))?.Open();
+            QuickSearchWindow.Search(vm, piece.Barcode).FirstOrDefault(h => h.Kind == L.T("قطعة"))?.Open();
             Pump();
             Log($"quick search open piece: page {vm.SelectedNav?.Key} — tab {(vm.CurrentPage as InventoryViewModel)?.Tab} — selected {(vm.CurrentPage as InventoryViewModel)?.SelectedPiece?.Item.Barcode} (expected {piece.Barcode})");
-            QuickSearchWindow.Search(vm, person).FirstOrDefault(h => h.Group == L.T("عميل"))?.Open();
+            QuickSearchWindow.Search(vm, person).FirstOrDefault(h => h.Kind == L.T("عميل"))?.Open();
             Pump();
             Log("quick search open customer: page " + vm.SelectedNav?.Key + " — selected " + (vm.CurrentPage as CustomersViewModel)?.Selected?.Customer.Name);
 
             // Pawn and deposit hits open their own page with the row selected.
-            var pawn = PawnService.List().First();
-            QuickSearchWindow.Search(vm, pawn.Number).FirstOrDefault(h => h.Group == L.T("الرهن"))?.Open();
+            var pawn = PawnService.List(null, null).First();
+            QuickSearchWindow.Search(vm, pawn.Number).FirstOrDefault(h => h.Kind == L.T("الرهن"))?.Open();
             Pump();
             Log($"quick search open pawn: page {vm.SelectedNav?.Key} — selected {(vm.CurrentPage as PawnsViewModel)?.Selected?.Pawn.Number} (expected {pawn.Number})");
-            var deposit = DepositService.List().First();
-            QuickSearchWindow.Search(vm, deposit.Number).FirstOrDefault(h => h.Group == L.T("الأمانات"))?.Open();
+            var deposit = DepositService.List(null, null, false).First();
+            QuickSearchWindow.Search(vm, deposit.Number).FirstOrDefault(h => h.Kind == L.T("الأمانات"))?.Open();
             Pump();
             Log($"quick search open deposit: page {vm.SelectedNav?.Key} — selected {(vm.CurrentPage as DepositsViewModel)?.Selected?.Deposit.Number} (expected {deposit.Number})");
 
@@ -765,7 +765,7 @@ internal static partial class SmokeRunner
         }
 
         // A new piece with stones and a supplier.
-        var pw = new PieceWindow();
+        var pw = new PieceWindow(null);
         pw.Show(); S(pw, "03-piece-empty");
         var vpm = (PieceEditViewModel)pw.DataContext;
         vpm.Name = L.IsEnglish ? "Solitaire ring" : "خاتم سوليتير";

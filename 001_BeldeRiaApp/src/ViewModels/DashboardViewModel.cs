@@ -74,8 +74,8 @@ public partial class DashboardViewModel : ObservableObject, IRecipient<PricesCha
 public sealed record DepositRow(CustomerDeposit Deposit, string KaratName)
 {
     /// <summary>
-    /// A deposit with no due date is never overdue. Hedged deposits never are either, and one due
+    /// A deposit with no due date is never overdue. Returned deposits never are either, and one due
     /// today is not yet overdue.
     /// </summary>
-    public bool IsOverdue => Deposit.Status != DepositStatus.Hedged && Deposit.DueDate is { } d && d < DateTime.Today;
+    public bool IsOverdue => Deposit.Status != DepositStatus.Returned && Deposit.DueDate is { } d && d < DateTime.Today;
 }

@@ -16,7 +16,7 @@ public partial class DepositsViewModel : ObservableObject
     public List<Option<int>> Filters { get; } = new()
     {
         new Option<int>(-1, L.T("اللي لسه عندنا")),
-        new Option<int>(0, Display.Of(DepositStatus.InShop)), new Option<int>(1, Display.Of(DepositStatus.Ready)),
+        new Option<int>(0, Display.Of(DepositStatus.Held)), new Option<int>(1, Display.Of(DepositStatus.Ready)),
         new Option<int>(2, Display.Of(DepositStatus.Returned)), new Option<int>(-2, L.T("الكل")),
     };
 
@@ -133,7 +133,7 @@ public partial class DepositsViewModel : ObservableObject
             fee = val.Value;
         }
         else if (!Dialogs.Confirm(L.F("تسليم الأمانة {0} للعميل {1}؟\n{2:N3} جم — {3}", row.Number, row.CustomerName, row.Weight, row.Description))) return;
-        if (Guard.Run(() => DepositService.Return(row.Id, row.CustomerName, fee))) Load();
+        if (Guard.Run(() => DepositService.Return(row.Id, row.CustomerName, fee, PaymentMethod.Cash, null))) Load();
     }
 
     [RelayCommand] private void Print() { if (Selected != null) Guard.Run(() => PrintService.PrintDeposit(Selected.Deposit, Selected.KaratName)); }

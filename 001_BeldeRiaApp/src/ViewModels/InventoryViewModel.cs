@@ -90,7 +90,7 @@ public partial class InventoryViewModel : ObservableObject
     [
         new(ItemStatus.InStock, L.T("بالمخزن")),
         new(ItemStatus.Sold, L.T("مباعة")),
-        new(ItemStatus.Scrapped, L.T("مستبعدة")),
+        new(ItemStatus.Removed, L.T("مستبعدة")),
         new(null, L.T("الكل"))
     ];
 

@@ -10,37 +10,13 @@ using BeldeRia.Core.Services;
 
 namespace BeldeRia.App.ViewModels;
 
-/// <summary>سطر الرهن في الجدول.</summary>
-public class PawnRow
-{
-    public Pawn Pawn { get; }
-    public string KaratName { get; }
-    public string CustomerLine { get; }
-    public string KindName { get; }
-    /// <summary>
-    /// A pawn with no due date shows as open.
-    /// </summary>
-    public string Due => Pawn.DueDate?.ToString("yyyy/MM/dd") ?? L.T("مفتوح");
-    public string WeightText => $"{Pawn.Weight:N3} {L.T("جم")}";
-    public string AmountText => AppSettings.Money(Pawn.Amount);
-
-    public PawnRow(Pawn p, string karat)
-    {
-        Pawn = p;
-        KaratName = karat;
-        // The phone is added to the line only when it isn't null.
-        CustomerLine = p.CustomerPhone is null ? p.CustomerName : $"{p.CustomerName} — {p.CustomerPhone}";
-        KindName = p.KindName;
-    }
-}
-
 public partial class PawnsViewModel : ObservableObject
 {
     public List<Option<int>> Filters { get; } = new()
     {
         new(-1, L.T("المفتوحة")),
         new(-3, L.T("جه ميعادها")),        // مفتوحة وتاريخها عدّى — بيلاقيها لوحده من لستة المفتوحة
-        new((int)PawnStatus.Open, Display.Of(PawnStatus.Open)),
+        new((int)PawnStatus.Active, Display.Of(PawnStatus.Active)),
         new((int)PawnStatus.Redeemed, Display.Of(PawnStatus.Redeemed)),
         new((int)PawnStatus.Forfeited, Display.Of(PawnStatus.Forfeited)),
         new(-2, L.T("الكل"))
@@ -52,7 +28,7 @@ public partial class PawnsViewModel : ObservableObject
     public List<Option<int?>> Accounts { get; } = Options.AccountChoices();
 
     /// <summary>نوع العقد بيتحكم في الواجهة: فرق اختياري ولا رسوم مطلوبة بعمايلها.</summary>
-    public bool IsFee => Kind?.Value == PawnKind.FeeBased;
+    public bool IsFee => Kind?.Value == PawnKind.Fee;
     public string FeeLabel => IsFee ? L.T("الرسوم الإدارية") : L.T("فرق إعادة الشراء (اختياري)");
     public string FeeHint => IsFee
         ? L.T("العميل بيرجّع المبلغ + الرسوم وقت الاسترداد، والرسوم بتدخل الدرج كإيراد.")
@@ -168,7 +144,7 @@ public partial class PawnsViewModel : ObservableObject
         if (!Guard.Run(() => p = PawnService.Create(new Pawn
             {
                 CustomerName = Name, CustomerPhone = Phone, CustomerIdNumber = IdNumber,
-                Kind = Kind?.Value ?? PawnKind.Redemption,
+                Kind = Kind?.Value ?? PawnKind.BuyBack,
                 KaratId = Karat?.Id ?? 0, Weight = Weight, Pieces = Pieces,
                 Description = Description, Amount = Amount, Fee = Fee, DueDate = DueDate, Notes = Notes
             }, Account?.Value)) || p is null)
@@ -198,7 +174,7 @@ public partial class PawnsViewModel : ObservableObject
         // The karat may be null here if neither list has it.
         decimal suggested = PawnService.SuggestedRedeem(p,
             PriceService.GetKarats(false).FirstOrDefault(k => k.Id == p.KaratId));
-        string hint = p.Kind == PawnKind.FeeBased
+        string hint = p.Kind == PawnKind.Fee
             ? L.F("المبلغ المطلوب = {0:N2} (الأصل) + {1:N2} (رسوم) — بيدخل الحساب", p.Amount, p.Fee)
             : L.F("سعر إعادة الشراء (الأصل {0:N2}) — الفرق بيدخل الحساب كربح", p.Amount);
         decimal? amount = Dialogs.PromptNumber(L.F("استرداد الرهن {0} — {1}", p.Number, p.CustomerName),

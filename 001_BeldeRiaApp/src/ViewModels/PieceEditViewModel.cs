@@ -128,7 +128,7 @@ public partial class PieceEditViewModel : ObservableObject
         {
             Id = _original?.Id ?? 0, Barcode = Barcode, Name = Name, KaratId = Karat?.Id ?? 0,
             CategoryId = Category?.Id ?? 0, GrossWeight = GrossWeight, StonesWeight = StonesWeight,
-            MakingType = MakingType?.Value ?? Core.Entities.MakingType.Grams, MakingValue = MakingValue,
+            MakingType = MakingType?.Value ?? Core.Entities.MakingType.PerGram, MakingValue = MakingValue,
             StonesValue = StonesValue, CostPerGram = CostPerGram, CostMaking = CostMaking,
             Supplier = Supplier, Location = Location, Notes = Notes, Brand = Brand, Rfid = Rfid
         };

@@ -19,7 +19,7 @@ public sealed record PieceRow(Item Item)
     public string MakingText => Item.MakingType switch
     {
         MakingType.PerGram => L.F("{0:0.##} / جم", Item.MakingValue),
-        MakingType.FixedCurrency => L.F("{0:0.##} ثابت", Item.MakingValue),
+        MakingType.Fixed => L.F("{0:0.##} ثابت", Item.MakingValue),
         _ => $"{Item.MakingValue:0.##}%",
     };
 }

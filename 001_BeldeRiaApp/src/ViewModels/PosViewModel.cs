@@ -179,15 +179,15 @@ public partial class PosViewModel : ObservableObject
 
     /// <summary>
     /// Stamp fee applies only to sales and deduction only to purchases, so a value left in the
-    /// hidden field never reaches the engine. A null making type falls back to Workmanship.
+    /// hidden field never reaches the engine. A null making type falls back to PerGram.
     /// </summary>
     private LineInput BuildInput() => new()
     {
-        Direction = IsSellMode ? LineDirection.Sale : LineDirection.Purchase,
+        Direction = IsSellMode ? LineDirection.Sell : LineDirection.Buy,
         GrossWeight = Weight,
         StonesWeight = StonesWeight,
         PricePerGram = PricePerGram,
-        MakingType = MakingType?.Value ?? BeldeRia.Core.Entities.MakingType.Workmanship,
+        MakingType = MakingType?.Value ?? BeldeRia.Core.Entities.MakingType.PerGram,
         MakingValue = MakingValue,
         Discount = Discount,
         StonesValue = StonesValue,

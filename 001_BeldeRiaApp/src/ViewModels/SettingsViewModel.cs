@@ -177,7 +177,7 @@ public partial class SettingsViewModel : ObservableObject
         var p = LicenseManager.Payload;
         // Customer details are shown only for a valid licence with a payload. Every other state
         // shows the transfer instructions.
-        LicenseDetails = LicenseManager.State == LicenseState.Valid && p is not null
+        LicenseDetails = LicenseManager.State == LicenseState.Licensed && p is not null
             ? $"{L.F("العميل: {0}", p.Customer)} — {L.F("الإصدار: {0} — الأجهزة المسموحة: {1}", p.EditionName, p.MaxDevices)}"
             : L.T("لنقل الترخيص لجهاز تاني: «إلغاء التفعيل من هذا الجهاز» من نافذة الترخيص، وبعدين فعّل بنفس المفتاح على الجهاز الجديد.");
     }
@@ -279,8 +279,8 @@ public partial class SettingsViewModel : ObservableObject
         RefreshLicenseInfo();
         UpdateOnlineHint();
         RefreshPorts();
-        foreach (var k in PriceService.GetKarats(active: false)) Karats.Add(k);
-        foreach (var c in InventoryService.GetCategories(active: false)) Categories.Add(c);
+        foreach (var k in PriceService.GetKarats(activeOnly: false)) Karats.Add(k);
+        foreach (var c in InventoryService.GetCategories(activeOnly: false)) Categories.Add(c);
         ScaleStatus = ScaleService.Instance.IsConnected
             ? L.T("متصل ✓")
             : ScaleService.Instance.LastError ?? L.T("غير متصل");
@@ -436,9 +436,9 @@ public partial class SettingsViewModel : ObservableObject
         // The lists are reloaded from storage so blank karats vanish and new rows show what was
         // actually saved.
         Karats.Clear();
-        foreach (var k in PriceService.GetKarats(active: false)) Karats.Add(k);
+        foreach (var k in PriceService.GetKarats(activeOnly: false)) Karats.Add(k);
         Categories.Clear();
-        foreach (var c in InventoryService.GetCategories(active: false)) Categories.Add(c);
+        foreach (var c in InventoryService.GetCategories(activeOnly: false)) Categories.Add(c);
 
         // A language change restarts the program, so the modules message and the online price
         // prompt below never run in that case.

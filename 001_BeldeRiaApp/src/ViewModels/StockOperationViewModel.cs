@@ -57,10 +57,10 @@ public partial class StockOperationViewModel : ObservableObject
         // Count mode also gets the removal reasons, but the count path never passes a reason.
         Reasons = mode == "add"
             ? new() {
-                new(MovementReason.InitialStock, L.T("رصيد افتتاحي")),
-                new(MovementReason.SupplierIntake, L.T("توريد من تاجر/ورشة")) }
+                new(MovementReason.OpeningBalance, L.T("رصيد افتتاحي")),
+                new(MovementReason.Supply, L.T("توريد من تاجر/ورشة")) }
             : new() {
-                new(MovementReason.Melting, L.T("إرسال للصهر/التاجر")),
+                new(MovementReason.MeltOut, L.T("إرسال للصهر/التاجر")),
                 new(MovementReason.Adjustment, L.T("تسوية")) };
         Reason = Reasons[0];
         // This prefers karat "21", falls back to the first karat, and is null if there are none.

@@ -225,8 +225,8 @@ public partial class SuppliersViewModel : ObservableObject
     {
         // Taken before Suppliers is replaced, while the old selection still exists.
         var id = Selected?.Supplier.Id;
-        Suppliers = SupplierService.GetSummaries(Search, activeOnly: true);
-        Unregistered = SupplierService.UnregisteredNames().Select(x => $"{x.Name} ({x.Count})").ToList();
+        Suppliers = SupplierService.GetSummaries(Search, includeInactive: false);
+        Unregistered = SupplierService.UnregisteredNames().Select(x => $"{x.Name} ({x.Pieces})").ToList();
         // Re-selects by Id because the reloaded list holds new objects. Setting Selected reloads
         // the statement and pieces. A supplier dropped by the search or the active filter leaves
         // nothing selected.

@@ -1,6 +1,5 @@
 using System.Windows.Controls;
 using BeldeRia.App.Infrastructure;
-using BeldeRia.App.Reporting;
 using BeldeRia.Core.Data;
 using BeldeRia.Core.Entities;
 using BeldeRia.Core.Localization;

@@ -33,15 +33,15 @@ public partial class LicenseWindow : Window
     {
         var p = LicenseManager.Payload;
         var state = LicenseManager.State;
-        var activated = state == LicenseState.Active;
+        var activated = state == LicenseState.Licensed;
         StatusText.Text = LicenseManager.StatusText;
 
-        // Trial gets the gold colours and Active the success colours. Every other state falls to
+        // Trial gets the gold colours and Licensed the success colours. Every other state falls to
         // the danger colours.
         var (soft, color) = state switch
         {
             LicenseState.Trial => ("GoldSoft", "GoldDark"),
-            LicenseState.Active => ("SuccessSoft", "Success"),
+            LicenseState.Licensed => ("SuccessSoft", "Success"),
             _ => ("DangerSoft", "Danger"),
         };
         StatusCard.Background = (Brush)FindResource(soft);

@@ -8,6 +8,7 @@ using BeldeRia.App.ViewModels;
 using BeldeRia.Core.EInvoice;
 using BeldeRia.Core.Localization;
 using BeldeRia.Core.Services;
+using LicenseManager = BeldeRia.App.Licensing.LicenseManager;
 
 namespace BeldeRia.App.Views;
 

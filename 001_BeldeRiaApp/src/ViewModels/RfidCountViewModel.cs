@@ -1,4 +1,5 @@
 using System.Data;
+using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BeldeRia.App.Infrastructure;

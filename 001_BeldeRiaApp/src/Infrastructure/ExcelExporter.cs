@@ -35,33 +35,33 @@ public static class ExcelExporter
         w.WriteStartDocument();
         // This instruction makes Windows open the file in Excel rather than as plain XML.
         w.WriteProcessingInstruction("mso-application", "progid=\"Excel.Sheet\"");
-        w.WriteStartElement("Workbook", Ss);
+        w.WriteStartElement("", "Workbook", Ss);
         w.WriteAttributeString("xmlns", "ss", null, Ss);
 
-        w.WriteStartElement("Styles", Ss);
+        w.WriteStartElement("", "Styles", Ss);
         foreach (var (id, shade) in new[] { ("b", false), ("h", true) })
         {
-            w.WriteStartElement("Style", Ss);
-            w.WriteAttributeString("ID", Ss, id);
-            w.WriteStartElement("Font", Ss);
-            w.WriteAttributeString("Bold", Ss, "1");
+            w.WriteStartElement("", "Style", Ss);
+            w.WriteAttributeString("ss", "ID", Ss, id);
+            w.WriteStartElement("", "Font", Ss);
+            w.WriteAttributeString("ss", "Bold", Ss, "1");
             w.WriteEndElement();
             if (shade)
             {
-                w.WriteStartElement("Interior", Ss);
-                w.WriteAttributeString("Color", Ss, "#F4F1EA");
-                w.WriteAttributeString("Pattern", Ss, "Solid");
+                w.WriteStartElement("", "Interior", Ss);
+                w.WriteAttributeString("ss", "Color", Ss, "#F4F1EA");
+                w.WriteAttributeString("ss", "Pattern", Ss, "Solid");
                 w.WriteEndElement();
             }
             w.WriteEndElement();
         }
         w.WriteEndElement();
 
-        w.WriteStartElement("Worksheet", Ss);
+        w.WriteStartElement("", "Worksheet", Ss);
         // Sheet names are limited to 31 characters and may not hold : \ / ? * [ ].
         var name = new string(report.Title.Where(c => !":\\/?*[]".Contains(c)).Take(31).ToArray());
-        w.WriteAttributeString("Name", Ss, name.Length > 0 ? name : "Sheet1");
-        w.WriteStartElement("Table", Ss);
+        w.WriteAttributeString("ss", "Name", Ss, name.Length > 0 ? name : "Sheet1");
+        w.WriteStartElement("", "Table", Ss);
 
         Row(w, "b", report.Title);
         Row(w, null, report.Period);
@@ -89,16 +89,16 @@ public static class ExcelExporter
     /// <summary>One row; numbers stay numbers, null and DBNull give empty cells.</summary>
     private static void Row(XmlWriter w, string? style, params object?[] cells)
     {
-        w.WriteStartElement("Row", Ss);
+        w.WriteStartElement("", "Row", Ss);
         foreach (var value in cells)
         {
-            w.WriteStartElement("Cell", Ss);
-            if (style != null) w.WriteAttributeString("StyleID", Ss, style);
+            w.WriteStartElement("", "Cell", Ss);
+            if (style != null) w.WriteAttributeString("ss", "StyleID", Ss, style);
             if (value is not (null or DBNull))
             {
                 var number = value is decimal or double or float or int or long or short;
-                w.WriteStartElement("Data", Ss);
-                w.WriteAttributeString("Type", Ss, number ? "Number" : "String");
+                w.WriteStartElement("", "Data", Ss);
+                w.WriteAttributeString("ss", "Type", Ss, number ? "Number" : "String");
                 w.WriteString(number ? Convert.ToString(value, CultureInfo.InvariantCulture) : value.ToString());
                 w.WriteEndElement();
             }

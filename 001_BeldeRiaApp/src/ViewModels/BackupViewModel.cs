@@ -10,8 +10,8 @@ namespace BeldeRia.App.ViewModels;
 /// <summary>النسخ الاحتياطي: نسخة دلوقتي، قائمة النسخ، الاستعادة واستيراد قاعدة بيانات.</summary>
 public partial class BackupViewModel : ObservableObject
 {
-    [ObservableProperty] private List<FileInfo> _backups = [];
-    [ObservableProperty] private FileInfo? _selected;
+    [ObservableProperty] private List<BackupFile> _backups = [];
+    [ObservableProperty] private BackupFile? _selected;
     [ObservableProperty] private string _lastBackupText = "";
 
     public BackupViewModel() => Load();
@@ -23,13 +23,15 @@ public partial class BackupViewModel : ObservableObject
         LastBackupText = AppSettings.LastBackupAt is { } at
             ? L.F("آخر نسخة احتياطية: {0:yyyy/MM/dd hh:mm tt}", at)
             : L.T("مفيش نسخة احتياطية لسه");
+        LastBackupText += "\n" + L.F("فولدر النسخ: {0}", BackupService.Folder);
     }
 
     [RelayCommand]
     private void BackupNow()
     {
         string? path = null;
-        if (!Guard.Run(() => path = BackupService.BackupNow())) return;
+        // The same tag the self-check uses for a backup taken by hand.
+        if (!Guard.Run(() => path = BackupService.AutoBackup("manual"))) return;
         Load();
         Dialogs.Info(L.F("تم حفظ النسخة الاحتياطية:\n{0}", path));
     }
@@ -38,7 +40,7 @@ public partial class BackupViewModel : ObservableObject
     private void Restore()
     {
         if (Selected == null) return;
-        var path = Selected.FullName;
+        var path = Selected.Path;
         if (!Dialogs.Confirm(L.F("استعادة النسخة «{0}»؟\nكل البيانات الحالية هتتبدل بيها، والبرنامج هيقفل ويفتح تاني.", Selected.Name))) return;
         if (!Guard.Run(() => BackupService.Restore(path))) return;
         Dialogs.Info(L.T("تمت الاستعادة. البرنامج هيعيد التشغيل دلوقتي."));

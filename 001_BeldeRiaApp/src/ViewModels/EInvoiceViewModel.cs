@@ -85,32 +85,34 @@ public partial class EInvoiceViewModel : ObservableObject
 
     // ----- الإعدادات -----
 
-    /// <summary>بيانات الحساب عند المصلحة وبيانات المحل، لكل دولة.</summary>
+    /// <summary>بيانات الحساب عند المصلحة وعنوان المحل، لكل دولة. الرقم الضريبي والسجل التجاري
+    /// بيتكتبوا في الإعدادات.</summary>
     private static List<EInvField> FieldsFor(string country) => country == "SA"
         ? [
-            new() { Key = "ZatcaVat", Label = L.T("الرقم الضريبي للمنشأة (15 رقم)"), Ltr = true },
-            new() { Key = "ZatcaCrn", Label = L.T("رقم السجل التجاري"), Ltr = true },
-            new() { Key = "ZatcaSellerName", Label = L.T("اسم المنشأة المسجل") },
             new() { Key = "ZatcaStreet", Label = L.T("الشارع") },
             new() { Key = "ZatcaBuilding", Label = L.T("رقم المبنى"), Ltr = true },
             new() { Key = "ZatcaDistrict", Label = L.T("الحي") },
             new() { Key = "ZatcaCity", Label = L.T("المدينة") },
             new() { Key = "ZatcaPostal", Label = L.T("الرمز البريدي"), Ltr = true },
-            new() { Key = "ZatcaCertificate", Label = L.T("شهادة الجهاز (CSID)"), Ltr = true },
-            new() { Key = "ZatcaPrivateKey", Label = L.T("المفتاح الخاص"), Secret = true, Ltr = true },
+            new() { Key = "ZatcaCsid", Label = L.T("شهادة الربط (CSID)"), Ltr = true },
             new() { Key = "ZatcaSecret", Label = L.T("الرقم السري للشهادة"), Secret = true, Ltr = true },
+            new() { Key = "ZatcaPrivateKey", Label = L.T("المفتاح الخاص"), Secret = true, Ltr = true },
+            new() { Key = "ZatcaBaseUrl", Label = L.T("عنوان بوابة فاتورة"), Ltr = true, Default = ZatcaService.BaseUrl },
         ]
         : [
             new() { Key = "EtaClientId", Label = L.T("معرّف العميل (Client ID)"), Ltr = true },
-            new() { Key = "EtaClientSecret", Label = L.T("الرقم السري للعميل (Client Secret)"), Secret = true, Ltr = true },
-            new() { Key = "EtaRin", Label = L.T("رقم التسجيل الضريبي للمحل"), Ltr = true },
-            new() { Key = "EtaPosSerial", Label = L.T("سيريال نقطة البيع (POS)"), Ltr = true },
+            new() { Key = "EtaClientSecret", Label = L.T("الرقم السري (Client Secret)"), Secret = true, Ltr = true },
+            new() { Key = "EtaRin", Label = L.T("رقم التسجيل الضريبي"), Ltr = true },
+            new() { Key = "EtaPosSerial", Label = L.T("سيريال نقطة البيع"), Ltr = true },
+            new() { Key = "EtaActivity", Label = L.T("كود النشاط"), Ltr = true, Default = "4773" },
             new() { Key = "EtaGovernate", Label = L.T("المحافظة") },
             new() { Key = "EtaCity", Label = L.T("المدينة") },
             new() { Key = "EtaStreet", Label = L.T("الشارع") },
             new() { Key = "EtaBuilding", Label = L.T("رقم المبنى"), Ltr = true },
             new() { Key = "EtaGoldCode", Label = L.T("كود صنف الذهب"), Ltr = true },
             new() { Key = "EtaMakingCode", Label = L.T("كود صنف المصنعية"), Ltr = true },
+            new() { Key = "EtaIdUrl", Label = L.T("عنوان سيرفر الدخول"), Ltr = true, Default = "https://id.eta.gov.eg" },
+            new() { Key = "EtaApiUrl", Label = L.T("عنوان سيرفر المنظومة"), Ltr = true, Default = "https://api.invoicing.eta.gov.eg" },
         ];
 
     partial void OnCountryChanged(Option<string>? value)
@@ -139,7 +141,8 @@ public partial class EInvoiceViewModel : ObservableObject
             EInvoiceService.DefaultChecked = DefaultChecked;
             foreach (var f in Fields)
             {
-                if (!f.Secret) AppSettings.Set(f.Key, f.Value.Trim());
+                // An emptied field with a default goes back to it.
+                if (!f.Secret) AppSettings.Set(f.Key, f.Value.Trim() == "" ? f.Default : f.Value.Trim());
                 else if (f.Value != "") EInvoiceService.SetSecret(f.Key, f.Value.Trim());
             }
             EInvoiceService.Enabled = Enabled;

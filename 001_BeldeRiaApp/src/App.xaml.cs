@@ -39,6 +39,14 @@ public partial class App : Application
             // Smoke mode sets the culture but never takes the mutex, so it can run beside an open
             // copy of the program.
             SetCulture();
+            // The self-check runs behind the same licence gate as the program.
+            try { await LicenseManager.InitializeAsync(); }
+            catch (Exception ex) { Guard.Log(ex); }
+            if (!LicenseManager.CanUse)
+            {
+                Shutdown(1);
+                return;
+            }
             SmokeRunner.Run(e.Args[1]);
             return;
         }

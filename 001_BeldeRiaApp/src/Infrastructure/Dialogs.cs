@@ -7,7 +7,7 @@ using BeldeRia.Core.Security;
 namespace BeldeRia.App.Infrastructure;
 
 /// <summary>رسائل وأسئلة وإدخال وموافقات — كلها من مكان واحد.</summary>
-public static partial class Dialogs
+public static class Dialogs
 {
     /// <summary>
     /// When set (smoke mode), no window is shown: each message goes here instead. Confirm then
@@ -64,5 +64,27 @@ public static partial class Dialogs
         if (Interceptor is { } log) { log(reason); return null; }
         var w = new ApprovalWindow(reason, canApprove) { Owner = Owner };
         return w.ShowDialog() == true ? w.Approver?.FullName : null;
+    }
+
+    /// <summary>A line of text from the user, or null when the window is closed without OK.</summary>
+    public static string? Prompt(string title, string label, string initial = "")
+    {
+        if (Interceptor is { } log) { log(title + " — " + label); return initial; }
+        var w = new InputWindow(title, label, initial) { Owner = Owner };
+        return w.ShowDialog() == true ? w.Value : null;
+    }
+
+    /// <summary>A number from the user, asked again until it parses; null when cancelled.</summary>
+    public static decimal? PromptNumber(string title, string label, decimal initial)
+    {
+        var text = initial.ToString("0.##");
+        while (true)
+        {
+            var answer = Prompt(title, label, text);
+            if (answer is null) return null;
+            if (Num.TryParse(answer, out var value)) return value;
+            Error(L.F("«{0}» مش رقم صحيح", answer));
+            text = answer;
+        }
     }
 }

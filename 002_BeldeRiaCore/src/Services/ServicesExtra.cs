@@ -196,3 +196,6 @@ public static class DemoDataService
         ExpenseService.AddExpense(new Expense { CategoryId = C(L.T("ضيافة")).Id, Amount = 350, Date = DateTime.Today, Description = L.T("ضيافة العملاء") });
     }
 }
+
+/// <summary>رصيد عربون عميل في عيار معيّن: الوزن وعدد القطع والعدد.</summary>
+public sealed record DepositBalance(string CustomerName, string CustomerPhone, string KaratName, decimal Weight, int Pieces, int Count);

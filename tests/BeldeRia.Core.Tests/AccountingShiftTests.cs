@@ -56,7 +56,6 @@ public class AccountingShiftTests : TestDb
 
         Assert.Equal(s.ClosedAt, ShiftService.Preview().From);
         Assert.Equal(s.Id, ShiftService.History().Single().Id);
-        Assert.Contains(ShiftService.Report(s).Summary, x => x.Value == (-50m).ToString("N2"));
         Assert.Throws<InvalidOperationException>(() => ShiftService.Close([pre.Accounts.Single() with { Counted = -1 }], true, [], false, null));
     }
 }

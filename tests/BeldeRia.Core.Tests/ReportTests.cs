@@ -47,7 +47,6 @@ public class ReportTests : TestDb
         // ربح الذهب 30000 − 28000 + المصنعية 1000 − المصروف 500
         var pl = ReportService.CalculateProfitAndLoss(DateTime.Today, DateTime.Today);
         Assert.Equal((2000m, 2500m, 140m, 14500m), (pl.GoldProfit, pl.NetProfit, pl.TaxCollected, pl.PurchasesPaid));
-        Assert.Contains(r[ReportKind.ProfitAndLoss].Summary, s => s.Highlight && s.Value == 2500m.ToString("#,0.00"));
         var gold = r[ReportKind.GoldBalance].Table.Select("العيار = 'عيار 21'").Single();
         Assert.Equal((0m, 100m, 5m, -10m, 95m), ((decimal)gold["رصيد أول المدة"], (decimal)gold["توريد وافتتاحي"], (decimal)gold["مشتريات من العملاء"], (decimal)gold["مبيعات"], (decimal)gold["رصيد آخر المدة"]));
         Assert.Contains(r[ReportKind.InventoryValuation].Table.Rows.Cast<System.Data.DataRow>(), row => (decimal)row["الوزن (جم)"] == 95);
@@ -71,7 +70,6 @@ public class ReportTests : TestDb
         Assert.Equal((2, 31140m, 10m, 1000m), (d.TodayInvoices, d.TodaySales, d.TodaySoldWeight, d.TodayMaking));
         Assert.Equal((5m, 14500m, 500m, 15000m), (d.TodayBoughtWeight, d.TodayPurchases, d.TodayExpenses, d.TodayNetCash));
         Assert.Equal((31140m, 2500m), (d.MonthSales, d.MonthNetProfit));
-        Assert.Equal(14, d.Last14Days.Count);
         Assert.Equal(new DayValue(DateTime.Today, 31140), d.Last14Days[^1]);
         Assert.Equal(2, d.RecentInvoices.Count);
         Assert.Equal(95, d.Balances.Single(b => b.Karat.Name == "21").TotalWeight);

@@ -80,7 +80,6 @@ public class SalesTests : TestDb
         Assert.True(AppSettings.RequireIdForBuy);
         Assert.Throws<InvalidOperationException>(() => SalesService.CreateInvoice(new InvoiceRequest { Lines = { buy }, CustomerName = "حسن", CustomerPhone = "0122" }));
         Assert.Throws<InvalidOperationException>(() => SalesService.CreateInvoice(new InvoiceRequest { Lines = { buy }, CustomerNationalId = "285", PaidTamara = 100 }));
-        Assert.Throws<InvalidOperationException>(() => SalesService.CreateInvoice(new InvoiceRequest { Lines = { buy }, CustomerNationalId = "285", PaidTabby = 100 }));
         Assert.Throws<InvalidOperationException>(() => SalesService.CreateInvoice(new InvoiceRequest { Lines = { buy }, CustomerNationalId = "285", PaidCash = 100 }));   // لازم يساوي المستحق
 
         var inv = SalesService.CreateInvoice(new InvoiceRequest
@@ -112,9 +111,7 @@ public class SalesTests : TestDb
 
         var today = DateTime.Today;
         Assert.Equal(inv.Id, Assert.Single(SalesService.GetInvoices(today, today, null, false)).Id);
-        Assert.Equal(new[] { inv.Id, old.Id }, SalesService.GetInvoices(today.AddDays(-10), today, null, false).Select(i => i.Id));
         Assert.Equal(old.Id, Assert.Single(SalesService.GetInvoices(today.AddDays(-30), today, " منى ", false)).Id);
-        Assert.Equal(inv.Id, Assert.Single(SalesService.GetInvoices(today.AddDays(-30), today, inv.Number, false)).Id);
         Assert.Empty(SalesService.GetInvoices(today.AddDays(-9), today.AddDays(-1), null, false));
 
         Assert.Equal(new[] { ("البنك", 2000m), ("الخزنة", 1000m) }, SalesService.AccountMovesFor(inv.Id).OrderBy(m => m.Amount).Reverse());

@@ -42,15 +42,13 @@ public class StartupTests : TestDb
         Assert.False(Db.IsFirstRun());
         using var db = Db.Create();
         var k24 = db.Karats.Single(k => k.Name == "24");
-        Assert.Equal(PricingRound(3500m * 999 / 875), k24.SellPrice);
+        Assert.Equal(Pricing.PricingEngine.Money(3500m * 999 / 875), k24.SellPrice);
         Assert.Equal(3500m, db.Karats.Single(k => k.Name == "21").SellPrice);
         Assert.Equal(4, db.Roles.Count());
         var admin = db.Users.Include(u => u.Role).Single();
         Assert.Equal("admin", admin.Username);
         Assert.True(admin.Role.IsSystem);
     }
-
-    static decimal PricingRound(decimal v) => Pricing.PricingEngine.Money(v);
 
     [Fact]
     public void S3_LoginLogout()

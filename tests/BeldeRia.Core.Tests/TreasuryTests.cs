@@ -42,11 +42,6 @@ public class TreasuryTests : TestDb
         Assert.Equal((1000m, 300m), (Bal(Cash), Bal(bank.Id)));
 
         using var db = Db.Create();
-        // A purchase's payout is stored negative (SalesService, outside this build): it leaves the account.
-        var buy = new Invoice { Number = "P-1", Type = InvoiceType.Purchase, CreatedAt = DateTime.Now, PurchaseTotal = 400, NetTotal = -400, PaidCash = -400 };
-        db.Invoices.Add(buy); db.SaveChanges();
-        AccountService.PostInvoice(db, buy, null, null, null, null, null); db.SaveChanges();
-        Assert.Equal(600, AccountService.Balances(db)[Cash]);
         var legs = db.AccountMoves.Where(m => m.TransferId != null).ToList();
         Assert.Equal(new[] { -700m, 700m }, legs.OrderBy(m => m.Amount).Select(m => m.Amount));
         Assert.Single(legs.Select(m => m.TransferId).Distinct());

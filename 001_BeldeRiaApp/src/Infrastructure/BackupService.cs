@@ -27,20 +27,21 @@ public static class BackupService
 
     /// <summary>
     /// Backs the database up into Folder as BeldeRia-yyyyMMdd-HHmmss-tag.db, then keeps only the
-    /// newest BackupKeep files. Returns the new file.
+    /// newest BackupKeep files, never deleting the file named in keep. Returns the new file.
     /// </summary>
-    public static string AutoBackup(string tag)
+    public static string AutoBackup(string tag, string? keep = null)
     {
         Directory.CreateDirectory(Folder);
         var file = Path.Combine(Folder, $"BeldeRia-{DateTime.Now:yyyyMMdd-HHmmss}-{tag}.db");
         BackupTo(file);
         foreach (var old in List().Skip(Math.Max(1, AppSettings.BackupKeep)))
-            File.Delete(old.Path);
+            if (!string.Equals(old.Path, keep, StringComparison.OrdinalIgnoreCase))
+                File.Delete(old.Path);
         return file;
     }
 
-    /// <summary>Backs the database up into the given file (a flash drive, another folder…).</summary>
-    public static void BackupTo(string file)
+    /// <summary>Backs the database up into the given file.</summary>
+    private static void BackupTo(string file)
     {
         using (var source = Open(Db.DbPath, SqliteOpenMode.ReadOnly))
         using (var target = Open(file, SqliteOpenMode.ReadWriteCreate))
@@ -87,8 +88,9 @@ public static class BackupService
         if (version > current)
             throw new InvalidOperationException(L.T("الملف ده من إصدار أحدث من البرنامج — حدّث البرنامج الأول"));
 
-        // The current data is kept first, so a wrong choice can be undone.
-        AutoBackup("before-restore");
+        // The current data is kept first, so a wrong choice can be undone. Its pruning must not
+        // delete the old backup that is about to be restored.
+        AutoBackup("before-restore", file);
         // Pooled connections still hold the old file; they are closed before it is overwritten.
         SqliteConnection.ClearAllPools();
         using (var source = Open(file, SqliteOpenMode.ReadOnly))

@@ -38,19 +38,22 @@ public sealed partial class ScaleService
         Stop();
         LastError = null;
         if (!AppSettings.ScaleEnabled) return false;
-        var port = new SerialPort(AppSettings.ScalePort, AppSettings.ScaleBaud)
-        {
-            NewLine = "\r\n",
-            // A read gives up after five seconds, so Stop never waits longer than that.
-            ReadTimeout = 5000,
-        };
+        SerialPort? port = null;
         try
         {
+            // An empty or malformed port name already throws here, so it is reported like a port
+            // that does not open.
+            port = new SerialPort(AppSettings.ScalePort, AppSettings.ScaleBaud)
+            {
+                NewLine = "\r\n",
+                // A read gives up after five seconds, so Stop never waits longer than that.
+                ReadTimeout = 5000,
+            };
             port.Open();
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException)
         {
-            port.Dispose();
+            port?.Dispose();
             LastError = L.F("تعذر فتح منفذ الميزان {0}: {1}", AppSettings.ScalePort, ex.Message);
             return false;
         }

@@ -1,10 +1,10 @@
 using System.Globalization;
 using System.IO;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Win32;
+using BeldeRia.App.Infrastructure;
 using BeldeRia.Core.Data;
 using BeldeRia.Core.Licensing;
 using BeldeRia.Core.Localization;
@@ -67,9 +67,6 @@ public static class LicenseManager
         _ => L.T("غير مفعّل"),
     };
 
-    private static string Version =>
-        Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "1.0.0";
-
     private static LicenseClient Client() => new(LicenseConfig.ServerUrl);
 
     // ------------------------------------------------------------------ العمليات
@@ -92,7 +89,7 @@ public static class LicenseManager
     {
         key = key?.Trim() ?? "";
         if (key.Length == 0) return L.T("اكتب مفتاح الترخيص");
-        var resp = await Client().ActivateAsync(key, MachineId, Environment.MachineName, Version);
+        var resp = await Client().ActivateAsync(key, MachineId, Environment.MachineName, UpdateService.CurrentText);
         return Accept(resp);
     }
 
@@ -100,7 +97,7 @@ public static class LicenseManager
     public static async Task<string?> RefreshAsync()
     {
         if (Payload is { IsTrial: false, Key: { Length: > 0 } key })
-            return Accept(await Client().ValidateAsync(key, MachineId, Version));
+            return Accept(await Client().ValidateAsync(key, MachineId, UpdateService.CurrentText));
         return await TrialAsync();
     }
 
@@ -126,7 +123,7 @@ public static class LicenseManager
             started = DateTime.Now;
             Write("TrialStart", started.Value.ToString("O", CultureInfo.InvariantCulture));
         }
-        var resp = await Client().TrialAsync(MachineId, Environment.MachineName, Version,
+        var resp = await Client().TrialAsync(MachineId, Environment.MachineName, UpdateService.CurrentText,
             started.Value.ToUniversalTime());
         return Accept(resp);
     }

@@ -97,7 +97,7 @@ public partial class EInvoiceViewModel : ObservableObject
             new() { Key = "ZatcaCsid", Label = L.T("شهادة الربط (CSID)"), Ltr = true },
             new() { Key = "ZatcaSecret", Label = L.T("الرقم السري للشهادة"), Secret = true, Ltr = true },
             new() { Key = "ZatcaPrivateKey", Label = L.T("المفتاح الخاص"), Secret = true, Ltr = true },
-            new() { Key = "ZatcaBaseUrl", Label = L.T("عنوان بوابة فاتورة"), Ltr = true, Default = ZatcaService.BaseUrl },
+            new() { Key = "ZatcaBaseUrl", Label = L.T("عنوان بوابة فاتورة"), Ltr = true, Default = "https://gw-fatoora.zatca.gov.sa/e-invoicing/core" },
         ]
         : [
             new() { Key = "EtaClientId", Label = L.T("معرّف العميل (Client ID)"), Ltr = true },

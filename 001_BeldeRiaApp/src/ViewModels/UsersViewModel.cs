@@ -36,7 +36,6 @@ public partial class UsersViewModel : ObservableObject
     [ObservableProperty] private int _roleId;
     [ObservableProperty] private string _roleName = "";
     [ObservableProperty] private decimal _roleDiscount;
-    [ObservableProperty] private bool _roleIsSystem;
     public List<PermChoice> Permissions { get; } = new (string Key, string Label)[]
     {
         (Perm.DashboardView, L.T("لوحة التحكم وأسعار الذهب")),
@@ -128,7 +127,7 @@ public partial class UsersViewModel : ObservableObject
     partial void OnSelectedRoleChanged(Role? value)
     {
         if (value == null) return;
-        (RoleId, RoleName, RoleDiscount, RoleIsSystem) = (value.Id, value.Name, value.MaxDiscountPercent, value.IsSystem);
+        (RoleId, RoleName, RoleDiscount) = (value.Id, value.Name, value.MaxDiscountPercent);
         foreach (var p in Permissions) p.IsChecked = value.Has(p.Key);
     }
 
@@ -136,7 +135,7 @@ public partial class UsersViewModel : ObservableObject
     private void NewRole()
     {
         SelectedRole = null;
-        (RoleId, RoleName, RoleDiscount, RoleIsSystem) = (0, "", 0, false);
+        (RoleId, RoleName, RoleDiscount) = (0, "", 0);
         foreach (var p in Permissions) p.IsChecked = false;
     }
 

@@ -144,6 +144,10 @@ public class SalesTests : TestDb
         });
         var taxInvoice = Assert.Single(EInvoiceService.DocsFor(inv.Id));
         Assert.Equal((taxInvoice.Number, "invoice"), (inv.Number, taxInvoice.Kind));
+        // البيع بيبعت في الخلفية: نستنى المحاولة تخلص، ونقفل الربط عشان إرسال الإشعار الدائن ما يشتغلش
+        // ورا الاختبار (ولا يمسك الإرسال أو يكتب في قاعدة الاختبار اللي بعده)
+        for (int i = 0; i < 100 && EInvoiceService.DocsFor(inv.Id).Single().Attempts == 0; i++) Thread.Sleep(100);
+        EInvoiceService.Enabled = false;
 
         Assert.Throws<InvalidOperationException>(() => SalesService.VoidInvoice(inv.Id, " ", "المدير"));
         SalesService.VoidInvoice(inv.Id, " مرتجع ", "المدير");

@@ -97,7 +97,7 @@ public partial class EInvoiceViewModel : ObservableObject
             new() { Key = "ZatcaCsid", Label = L.T("شهادة الربط (CSID)"), Ltr = true },
             new() { Key = "ZatcaSecret", Label = L.T("الرقم السري للشهادة"), Secret = true, Ltr = true },
             new() { Key = "ZatcaPrivateKey", Label = L.T("المفتاح الخاص"), Secret = true, Ltr = true },
-            new() { Key = "ZatcaBaseUrl", Label = L.T("عنوان بوابة فاتورة"), Ltr = true, Default = "https://gw-fatoora.zatca.gov.sa/e-invoicing/core" },
+            new() { Key = "ZatcaBaseUrl", Label = L.T("عنوان بوابة فاتورة"), Ltr = true, Default = ZatcaService.DefaultBaseUrl },
         ]
         : [
             new() { Key = "EtaClientId", Label = L.T("معرّف العميل (Client ID)"), Ltr = true },
@@ -111,8 +111,8 @@ public partial class EInvoiceViewModel : ObservableObject
             new() { Key = "EtaBuilding", Label = L.T("رقم المبنى"), Ltr = true },
             new() { Key = "EtaGoldCode", Label = L.T("كود صنف الذهب"), Ltr = true },
             new() { Key = "EtaMakingCode", Label = L.T("كود صنف المصنعية"), Ltr = true },
-            new() { Key = "EtaIdUrl", Label = L.T("عنوان سيرفر الدخول"), Ltr = true, Default = "https://id.eta.gov.eg" },
-            new() { Key = "EtaApiUrl", Label = L.T("عنوان سيرفر المنظومة"), Ltr = true, Default = "https://api.invoicing.eta.gov.eg" },
+            new() { Key = "EtaIdUrl", Label = L.T("عنوان سيرفر الدخول"), Ltr = true, Default = EtaService.DefaultIdUrl },
+            new() { Key = "EtaApiUrl", Label = L.T("عنوان سيرفر المنظومة"), Ltr = true, Default = EtaService.DefaultApiUrl },
         ];
 
     partial void OnCountryChanged(Option<string>? value)

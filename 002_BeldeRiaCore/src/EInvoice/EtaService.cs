@@ -16,8 +16,9 @@ public static class EtaService
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     /// <summary>سيرفر الدخول وسيرفر المنظومة (الإنتاج) — EtaIdUrl / EtaApiUrl بيغيروهم.</summary>
-    static string IdUrl => AppSettings.Get("EtaIdUrl", "https://id.eta.gov.eg").TrimEnd('/');
-    static string ApiUrl => AppSettings.Get("EtaApiUrl", "https://api.invoicing.eta.gov.eg").TrimEnd('/');
+    public const string DefaultIdUrl = "https://id.eta.gov.eg", DefaultApiUrl = "https://api.invoicing.eta.gov.eg";
+    static string IdUrl => AppSettings.Get("EtaIdUrl", DefaultIdUrl).TrimEnd('/');
+    static string ApiUrl => AppSettings.Get("EtaApiUrl", DefaultApiUrl).TrimEnd('/');
     static string S(string key) => AppSettings.Get(key).Trim();
 
     /// <summary>فاضي لو الإعدادات كاملة، غير كده أول حاجة ناقصة.</summary>

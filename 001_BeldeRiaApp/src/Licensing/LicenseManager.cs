@@ -93,9 +93,13 @@ public static class LicenseManager
         return Accept(resp);
     }
 
-    /// <summary>Checks the licence online (a trial is asked for again). Null on success.</summary>
+    /// <summary>
+    /// Checks the licence online (a trial is asked for again). Null on success. The stored token is
+    /// first evaluated against the clock again, so an expiry stands whatever the server answers.
+    /// </summary>
     public static async Task<string?> RefreshAsync()
     {
+        Apply(Read("Token"));
         if (Payload is { IsTrial: false, Key: { Length: > 0 } key })
             return Accept(await Client().ValidateAsync(key, MachineId, UpdateService.CurrentText));
         return await TrialAsync();

@@ -73,9 +73,14 @@ public partial class AccountingViewModel : ObservableObject
     private void LoadChart()
     {
         var (id, ledgerId) = (SelectedRow?.Account.Id, LedgerAccount?.Account.Id);
+        // A new list makes the lines' ComboBoxes write null back, so each open line keeps its
+        // account by Id.
+        var kept = EntryLines.Select(l => (Line: l, Id: l.Account?.Id)).ToList();
         Chart = AccountingService.Chart();
         Parents = [new Option<int?>(null, L.T("— حساب رئيسي —")), .. Chart.Select(r => new Option<int?>(r.Account.Id, r.Account.Display1))];
-        PostingAccounts = AccountingService.PostingAccounts();
+        PostingAccounts = WithAccounts(AccountingService.PostingAccounts(),
+            Chart.Select(r => r.Account).Where(a => kept.Any(k => k.Id == a.Id)));
+        foreach (var (line, accountId) in kept) line.Account = PostingAccounts.FirstOrDefault(a => a.Id == accountId);
         SelectedRow = Chart.FirstOrDefault(r => r.Account.Id == id);
         LedgerAccount = Chart.FirstOrDefault(r => r.Account.Id == ledgerId);
     }
@@ -134,13 +139,24 @@ public partial class AccountingViewModel : ObservableObject
     {
         if (value == null) return;
         (EntryId, EntryDate, EntryDescription) = (value.Id, value.Date, value.Description);
+        PostingAccounts = WithAccounts(PostingAccounts, value.Lines.Select(l => l.GlAccount));
         EntryLines.Clear();
         foreach (var l in value.Lines)
             EntryLines.Add(new EntryLineRow
             {
-                Account = PostingAccounts.FirstOrDefault(a => a.Id == l.GlAccountId) ?? l.GlAccount,
+                Account = PostingAccounts.FirstOrDefault(a => a.Id == l.GlAccountId),
                 Debit = l.Debit, Credit = l.Credit, Memo = l.Memo ?? "",
             });
+    }
+
+    /// <summary>
+    /// The list with those of the accounts that it lacks (inactive or a group since): a line's
+    /// ComboBox blanks an account that is not among its items. The same list when none is missing.
+    /// </summary>
+    private static List<GlAccount> WithAccounts(List<GlAccount> list, IEnumerable<GlAccount?> accounts)
+    {
+        var missing = accounts.OfType<GlAccount>().Where(a => list.All(p => p.Id != a.Id)).DistinctBy(a => a.Id).ToList();
+        return missing.Count == 0 ? list : [.. list, .. missing];
     }
 
     [RelayCommand]

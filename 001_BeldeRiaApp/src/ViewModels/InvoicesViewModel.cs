@@ -23,7 +23,7 @@ public partial class InvoicesViewModel : ObservableObject
     [ObservableProperty] private Invoice? _selected;
     [ObservableProperty] private string _summary = "";
     /// <summary>e-invoice copies of the selected sale (regular + refund memos, with status).</summary>
-    [ObservableProperty] private List<TaxDoc> _taxDocs = [];
+    [ObservableProperty] private List<TaxDocRow> _taxDocs = [];
     [ObservableProperty] private bool _canIssueTax;
     [ObservableProperty] private string _accountsLine = "";
 
@@ -33,12 +33,12 @@ public partial class InvoicesViewModel : ObservableObject
     /// </summary>
     partial void OnSelectedChanged(Invoice? value)
     {
-        TaxDocs = value == null ? [] : EInvoiceService.DocsFor(value.Id);
+        TaxDocs = value == null ? [] : EInvoiceService.DocsFor(value.Id).Select(d => new TaxDocRow(d)).ToList();
         // Issue a full VAT invoice only when the box is on, the send is allowed, the invoice is a
         // live sale, and the fiscal copy hasn't already been issued.
         CanIssueTax = value != null && value.Type == InvoiceType.Sale && value.Status == InvoiceStatus.Active
             && EInvoiceService.On && Session.Can(Perm.EInvoiceManage)
-            && !TaxDocs.Any(d => d.Kind == "invoice" && d.Status != "rejected");
+            && !TaxDocs.Any(d => d.Doc.Kind == "invoice" && d.Doc.Status != "rejected");
         HasIdImage = AttachmentService.FullPath(value?.IdImage) != null;
         // Each move is a tuple: Item1 is printed as the label and Item2 as an amount like
         // 1,250.00.
@@ -158,7 +158,7 @@ public partial class InvoicesViewModel : ObservableObject
         if (string.IsNullOrWhiteSpace(reason)) return;
         if (!Dialogs.Confirm(L.T("سيتم إرجاع الذهب للمخزون وعكس كل قيود الفاتورة. متابعة؟"))) return;
         // Decide before voiding whether the sale was actually sent, to mention the credit memo.
-        var sentSale = TaxDocs.Any(d => d.Kind == "invoice" && d.Status != "rejected");
+        var sentSale = TaxDocs.Any(d => d.Doc.Kind == "invoice" && d.Doc.Status != "rejected");
         if (Guard.Run(() => SalesService.VoidInvoice(Selected!.Id, reason, by)))
         {
             Dialogs.Info(L.T("تم إلغاء الفاتورة وعكس قيودها")

@@ -9,7 +9,7 @@ public class AccountingShiftTests : TestDb
     static int Gl(string code) => AccountingService.Chart().Single(r => r.Account.Code == code).Account.Id;
 
     [Fact]
-    public void M6_Chart_Entries_Ledger_Trial_AutoPostings()
+    public void Chart_Entries_Ledger_Trial_AutoPostings()
     {
         SetUpShop();
         var cashRow = AccountingService.Chart().Single(r => r.Account.Code == AccountingService.Cash);
@@ -40,7 +40,7 @@ public class AccountingShiftTests : TestDb
     }
 
     [Fact]
-    public void M7_Shift_Preview_Close_History()
+    public void Shift_Preview_Close_History()
     {
         SetUpShop();
         AccountService.CashMove(Cash, false, 1000, null);

@@ -7,7 +7,7 @@ namespace BeldeRia.Core.Tests;
 public class CustomerTests : TestDb
 {
     [Fact]
-    public void M1_CustomerBalance_Payment_Statement()
+    public void CustomerBalance_Payment_Statement()
     {
         SetUpShop();
         var c = CustomerService.Save(new Customer { Name = " سعيد ", Phone = "0100" });

@@ -11,7 +11,7 @@ public class DepositPawnTests : TestDb
     { CustomerName = "منى", CustomerPhone = "0111", KaratId = Karat("21").Id, Weight = 4.5m, Description = "خاتم", Fee = 150, DueDate = due });
 
     [Fact]
-    public void M2_Deposit_Receive_Ready_ReturnWithFee_Overdue()
+    public void Deposit_Receive_Ready_ReturnWithFee_Overdue()
     {
         SetUpShop();
         var late = Dep(DateTime.Today.AddDays(-1));
@@ -34,7 +34,7 @@ public class DepositPawnTests : TestDb
     { CustomerName = "حسن", CustomerIdNumber = "285", KaratId = Karat("21").Id, Weight = 2, Description = "غويشة", Amount = amount, DueDate = due }, null);
 
     [Fact]
-    public void M3_Pawn_Create_Redeem_Forfeit_Cancel()
+    public void Pawn_Create_Redeem_Forfeit_Cancel()
     {
         SetUpShop();
         Assert.Throws<InvalidOperationException>(() => NewPawn(5000, DateTime.Today));   // الخزنة فاضية

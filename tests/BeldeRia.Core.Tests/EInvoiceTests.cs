@@ -16,7 +16,7 @@ namespace BeldeRia.Core.Tests;
 public class EInvoiceTests : TestDb
 {
     [Fact]
-    public void P6_Zatca_QueuedOnFailedConnection_ThenCleared_AlteredReportRejected()
+    public void Zatca_QueuedOnFailedConnection_ThenCleared_AlteredReportRejected()
     {
         SetUpShop("SA");
         using var key = ECDsa.Create(ECCurve.CreateFromFriendlyName("secP256k1"));
@@ -39,7 +39,7 @@ public class EInvoiceTests : TestDb
     }
 
     [Fact]
-    public void P6_Eta_QueuedOnFailedConnection_ThenAccepted_AlteredReceiptRejected()
+    public void Eta_QueuedOnFailedConnection_ThenAccepted_AlteredReceiptRejected()
     {
         SetUpShop("EG");
         foreach (var (k, v) in new Dictionary<string, string>
@@ -103,7 +103,7 @@ public class EInvoiceTests : TestDb
 
     static TaxDoc Doc(int invoiceId) => EInvoiceService.DocsFor(invoiceId).Single();
 
-    static string DeadUrl()
+    internal static string DeadUrl()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();

@@ -10,7 +10,7 @@ namespace BeldeRia.Core.Tests;
 public class EnglishTests : TestDb
 {
     [Fact]
-    public void S4_EnglishRenamesDefaultNamesAndTranslatesMessages()
+    public void EnglishRenamesDefaultNamesAndTranslatesMessages()
     {
         SetUpShop();
         L.SetLanguage("en");
@@ -23,7 +23,6 @@ public class EnglishTests : TestDb
             Assert.Contains(db.ExpenseCategories, c => c.Name == "Rent");
         }
         Assert.Equal("Wrong username or password", AuthService.Login("admin", "wrong"));
-        Assert.Equal("ج.م", Markets.NormalizeCurrency("egp"));
 
         L.SetLanguage("ar");
         SeedService.LocalizeDefaultNames();

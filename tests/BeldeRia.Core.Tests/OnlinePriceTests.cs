@@ -7,7 +7,7 @@ namespace BeldeRia.Core.Tests;
 public class OnlinePriceTests : TestDb
 {
     [Fact]
-    public async Task I15_FetchReadsTheStandInsPrices_AndFailuresAreInvalidOperation()
+    public async Task FetchReadsTheStandInsPrices_AndFailuresAreInvalidOperation()
     {
         var site = new StubHost(PriceSite.Handler(["EG 21 3250 3200", "EG 24 3714.5 3657", "SA 21 301.25", "SA 18 258"]));
         AppSettings.Set("PriceSiteUrl", site.BaseUrl);

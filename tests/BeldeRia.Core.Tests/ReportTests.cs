@@ -29,7 +29,7 @@ public class ReportTests : TestDb
     }
 
     [Fact]
-    public void M8_EveryReport_OverPeriodWithSalesPurchasesExpenses()
+    public void EveryReport_OverPeriodWithSalesPurchasesExpenses()
     {
         Day();
         var r = Enum.GetValues<ReportKind>().ToDictionary(k => k, k => ReportService.Run(k, DateTime.Today.AddDays(-6), DateTime.Today));
@@ -63,7 +63,7 @@ public class ReportTests : TestDb
     }
 
     [Fact]
-    public void M9_Dashboard_ShowsTheDay()
+    public void Dashboard_ShowsTheDay()
     {
         Day();
         var d = DashboardService.Get();
@@ -77,7 +77,7 @@ public class ReportTests : TestDb
     }
 
     [Fact]
-    public void M10_DemoData_OnNewShop()
+    public void DemoData_OnNewShop()
     {
         SetUpShop();
         DemoDataService.Seed();

@@ -20,7 +20,7 @@ public class SalesTests : TestDb
     static Item ItemOf(int id) { using var db = Db.Create(); return db.Items.Single(i => i.Id == id); }
 
     [Fact]
-    public void P1_Sell_PieceAndWeighedLine_TaxOnMaking_SplitPayment()
+    public void Sell_PieceAndWeighedLine_TaxOnMaking_SplitPayment()
     {
         SetUpShop();   // مصر: 14% على المصنعية بس
         var k21 = Karat("21").Id;
@@ -48,7 +48,7 @@ public class SalesTests : TestDb
     }
 
     [Fact]
-    public void P1_Sell_Refusals_Credit_And_Rollback()
+    public void Sell_Refusals_Credit_And_Rollback()
     {
         SetUpShop();
         var piece = Piece();
@@ -72,7 +72,7 @@ public class SalesTests : TestDb
     }
 
     [Fact]
-    public void P2_Buy_FromCustomer_OwnNumbering_IdRule_NoInstallments()
+    public void Buy_FromCustomer_OwnNumbering_IdRule_NoInstallments()
     {
         SetUpShop();
         var wallet = AccountService.Save(new Account { Name = "محفظة", Type = AccountType.Wallet });
@@ -101,7 +101,7 @@ public class SalesTests : TestDb
     }
 
     [Fact]
-    public void P4_Archive_PeriodAndSearch_MovesOfInvoice()
+    public void Archive_PeriodAndSearch_MovesOfInvoice()
     {
         SetUpShop();
         var bank = AccountService.Save(new Account { Name = "البنك", Type = AccountType.Bank });
@@ -118,15 +118,16 @@ public class SalesTests : TestDb
     }
 
     [Fact]
-    public void P5_Void_Sale_StockAndMoneyBack_CreditNote()
+    public void Void_Sale_StockAndMoneyBack_CreditNote()
     {
         SetUpShop();
         // الفاتورة الإلكترونية لمصر، والسيرفر على بورت مقفول في الجهاز ده
+        var dead = EInvoiceTests.DeadUrl();
         foreach (var (key, value) in new Dictionary<string, string>
         {
             ["EInvCountry"] = "EG", ["EtaClientId"] = "demo", ["EtaClientSecret"] = "demo", ["EtaPosSerial"] = "POS-1", ["EtaRin"] = "123456789",
             ["EtaGovernate"] = "القاهرة", ["EtaCity"] = "مدينة نصر", ["EtaStreet"] = "عباس العقاد", ["EtaBuilding"] = "10",
-            ["EtaGoldCode"] = "EG-123456789-G", ["EtaMakingCode"] = "EG-123456789-M", ["EtaIdUrl"] = "http://127.0.0.1:9", ["EtaApiUrl"] = "http://127.0.0.1:9",
+            ["EtaGoldCode"] = "EG-123456789-G", ["EtaMakingCode"] = "EG-123456789-M", ["EtaIdUrl"] = dead, ["EtaApiUrl"] = dead,
         }) AppSettings.Set(key, value);
         EInvoiceService.Enabled = true;
         EInvoiceService.Mode = "selected";
@@ -162,7 +163,7 @@ public class SalesTests : TestDb
     }
 
     [Fact]
-    public void P5_Void_Purchase_And_CollectedCredit()
+    public void Void_Purchase_And_CollectedCredit()
     {
         SetUpShop();
         var buy = SalesService.CreateInvoice(new InvoiceRequest { Lines = { Gold(10, 0, LineDirection.Buy) }, CustomerNationalId = "285" });

@@ -17,7 +17,7 @@ public class StartupTests : TestDb
     }
 
     [Fact]
-    public void S1_FreshFolderIsFirstRun_AndOldSchemaIsUpgraded()
+    public void FreshFolderIsFirstRun_AndOldSchemaIsUpgraded()
     {
         Assert.True(Db.IsFirstRun());
         Assert.Equal(7, Version());
@@ -35,7 +35,7 @@ public class StartupTests : TestDb
     }
 
     [Fact]
-    public void S2_InitialDataMakesTheShop()
+    public void InitialDataMakesTheShop()
     {
         SeedService.CreateInitialData("محل", "المدير", "Admin", "secret1", 3500m, 3400m);
 
@@ -51,7 +51,7 @@ public class StartupTests : TestDb
     }
 
     [Fact]
-    public void S3_LoginLogout()
+    public void LoginLogout()
     {
         SeedService.CreateInitialData("محل", "المدير", "admin", "secret1", 3500m, 3400m);
 

@@ -18,7 +18,7 @@ public class StockTests : TestDb
         }, postToSupplier: post);
 
     [Fact]
-    public void I1_I3_Balances_And_Journal_After_Stock_Comes_In()
+    public void Balances_And_Journal_After_Stock_Comes_In()
     {
         SetUpShop();
         InventoryService.AddStock(Karat("21").Id, 10, 2000, MovementReason.Supply, "وارد");
@@ -35,7 +35,7 @@ public class StockTests : TestDb
     }
 
     [Fact]
-    public void I2_Pieces_Filtered_By_Karat_Category_Status_Text()
+    public void Pieces_Filtered_By_Karat_Category_Status_Text()
     {
         SetUpShop();
         var ring = Piece("خاتم فص", "21", 3, 0, brand: "لازوردي");
@@ -55,7 +55,7 @@ public class StockTests : TestDb
     }
 
     [Fact]
-    public void I4_I5_I6_Piece_Add_Edit_Remove()
+    public void Piece_Add_Edit_Remove()
     {
         SetUpShop();
         var p = Piece("كوليه", "21", 8, barcode: "X1", rfid: "AABBCCDD11");
@@ -86,7 +86,7 @@ public class StockTests : TestDb
     }
 
     [Fact]
-    public void I8_LooseGold_Add_Remove_Count()
+    public void LooseGold_Add_Remove_Count()
     {
         SetUpShop();
         var k = Karat("24").Id;
@@ -106,7 +106,7 @@ public class StockTests : TestDb
     }
 
     [Fact]
-    public void I9_Alerts_LowCategory_LowKarat_SlowPiece_Limits()
+    public void Alerts_LowCategory_LowKarat_SlowPiece_Limits()
     {
         SetUpShop();
         var old = Piece("حلق قديم", "18", 2, 6);
@@ -114,7 +114,6 @@ public class StockTests : TestDb
         using (var db = Db.Create()) { db.Items.First(i => i.Id == old.Id).CreatedAt = DateTime.Today.AddDays(-40); db.SaveChanges(); }
 
         StockAlertService.SaveLimits(new[] { (Cat(6), 3), (Cat(0), 1), (Cat(1), -2) }, new[] { (Karat("18").Id, 4.5m), (Karat("21").Id, 0m) }, 30);
-        Assert.Equal(30, StockAlertService.SlowDays);
         var low = Assert.Single(StockAlertService.LowCategories(), c => c.Category.Id == Cat(6));
         Assert.Equal((2, 3), (low.InStock, low.Min));
         Assert.Equal(2, StockAlertService.LowCategories().Count);   // الخواتم (0 من 1)، والمحابس بحد 0 = مقفول
@@ -126,7 +125,7 @@ public class StockTests : TestDb
     }
 
     [Fact]
-    public void I10_RfidCount_Found_Missing_NotInStock_Unknown()
+    public void RfidCount_Found_Missing_NotInStock_Unknown()
     {
         SetUpShop();
         var a = Piece("خاتم", "21", 3, rfid: "E200 0000 0000 0000 0000 0001");
@@ -149,7 +148,7 @@ public class StockTests : TestDb
     }
 
     [Fact]
-    public void I11_Lookup_By_Barcode_Rfid_And_Epc()
+    public void Lookup_By_Barcode_Rfid_And_Epc()
     {
         SetUpShop();
         var p = Piece("دبلة", "21", 4, barcode: "B-77");

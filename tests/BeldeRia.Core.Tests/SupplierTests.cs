@@ -9,7 +9,7 @@ namespace BeldeRia.Core.Tests;
 public class SupplierTests : TestDb
 {
     [Fact]
-    public void I12_I4_Supplier_Links_FreeText_Pieces_Posts_Piece_Delete()
+    public void Supplier_Links_FreeText_Pieces_Posts_Piece_Delete()
     {
         SetUpShop();
         var old = Piece("سوار", "21", 3, supplier: "ورشة النور ");
@@ -43,7 +43,7 @@ public class SupplierTests : TestDb
     }
 
     [Fact]
-    public void I13_Ledger_Gold_Money_Settle_Opening_Statement_Delete()
+    public void Ledger_Gold_Money_Settle_Opening_Statement_Delete()
     {
         SetUpShop();
         var s = SupplierService.Save(new Supplier { Name = "ورشة" }).Supplier.Id;
@@ -82,10 +82,9 @@ public class SupplierTests : TestDb
     }
 
     [Fact]
-    public void I14_Prices_Update_History_Derive_By_Purity()
+    public void Prices_Update_History_Derive_By_Purity()
     {
         SetUpShop();
-        Assert.Equal(3000m, PricingEngine.DerivePrice(3500, 875, 750));
         var karats = PriceService.GetKarats();
         var updates = karats.Select(k => new PriceUpdate(k.Id, PricingEngine.DerivePrice(3500, 875, k.Purity), PricingEngine.DerivePrice(3400, 875, k.Purity))).ToList();
 

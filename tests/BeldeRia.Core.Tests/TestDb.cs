@@ -16,8 +16,6 @@ public abstract class TestDb : IDisposable
 
     protected TestDb()
     {
-        // The services stamp DateTime.Now and the tests ask for DateTime.Today: no test runs across midnight.
-        while (DateTime.Now.TimeOfDay > new TimeSpan(23, 59, 30)) Thread.Sleep(1000);
         Session.End();
         L.SetLanguage("ar");
         Db.UseDataFolder(Folder);

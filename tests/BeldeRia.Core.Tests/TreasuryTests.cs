@@ -8,7 +8,7 @@ namespace BeldeRia.Core.Tests;
 public class TreasuryTests : TestDb
 {
     [Fact]
-    public void M4_Expenses_Category_Record_Period_Delete()
+    public void Expenses_Category_Record_Period_Delete()
     {
         SetUpShop();
         ExpenseService.SaveCategory(new ExpenseCategory { Name = "إنترنت" });
@@ -27,7 +27,7 @@ public class TreasuryTests : TestDb
     }
 
     [Fact]
-    public void M5_Accounts_Deposit_Withdraw_Transfer()
+    public void Accounts_Deposit_Withdraw_Transfer()
     {
         SetUpShop();
         var bank = AccountService.Save(new Account { Name = "البنك الأهلي", Type = AccountType.Bank, OpeningBalance = 1000 });

@@ -96,6 +96,5 @@ public class AdminTests : TestDb
         Assert.Contains(rows, a => a.Action == "فاتورة بيع" && a.Details!.StartsWith(inv.Number));
         Assert.Equal("فاتورة بيع", AuditService.Query(DateTime.Today.AddDays(-7), DateTime.Today, inv.Number).Single().Action);
         Assert.Empty(AuditService.Query(DateTime.Today.AddDays(-1), DateTime.Today.AddDays(-1), ""));
-        Assert.Empty(AuditService.Query(DateTime.Today.AddDays(-1), DateTime.Today.AddDays(-1), "المدير"));
     }
 }

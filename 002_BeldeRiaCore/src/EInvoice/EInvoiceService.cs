@@ -357,7 +357,10 @@ public static class EInvoiceService
 
     /// <summary>يبعث مستند (أو يعيد المحاولة على وقعة) — له context خاص عشان الإرسال
     /// يفضل يكمل حتى لو صفحة الفواتير الإلكترونية اتقفلت.</summary>
-    public static string Send(int docId)
+    public static string Send(int docId) => Send(docId, new());
+
+    /// <summary>etaTokens توكنات المصلحة المصرية لدورة الإرسال دي — EtaService بيملاها أول ما يلزم.</summary>
+    static string Send(int docId, Dictionary<bool, string> etaTokens)
     {
         using DahabDbContext db = Db.Create();
         TaxDoc doc = db.TaxDocs.First(d => d.Id == docId);
@@ -367,7 +370,7 @@ public static class EInvoiceService
         EInvResult res;
         try
         {
-            res = doc.Country == "SA" ? ZatcaService.Send(doc) : EtaService.Send(doc);
+            res = doc.Country == "SA" ? ZatcaService.Send(doc) : EtaService.Send(doc, etaTokens);
         }
         catch (Exception ex)
         {
@@ -402,6 +405,8 @@ public static class EInvoiceService
     {
         DateTime start = DateTime.UtcNow;
         int sent = 0, failed = 0;
+        // The ETA tokens of this run: each is asked for once and used for all its documents.
+        Dictionary<bool, string> etaTokens = new();
         List<int> ids;
         // IDs come from a short-lived context, and each Send opens its own. Ordering by Icv sends
         // documents in chain order.
@@ -415,7 +420,7 @@ public static class EInvoiceService
             if ((DateTime.UtcNow - start).TotalSeconds > maxSeconds) break;
             // The first Error ends the batch. A rejection is a final answer from the authority, so
             // it counts as sent.
-            if (Send(id) == Error) { failed++; break; }
+            if (Send(id, etaTokens) == Error) { failed++; break; }
             sent++;
         }
         return (sent, failed);

@@ -153,15 +153,10 @@ public static class EtaService
 
     // -------- الإرسال --------
 
-    static string _token = "", _tokenKey = "";
-    static DateTime _tokenUntil;
-
-    /// <summary>توكن الدخول (client credentials)، بيتعاد استخدامه لحد قبل ما يخلص بدقيقة.
-    /// الإيصالات بتاخد توكن نقطة البيع (بسيريالها).</summary>
+    /// <summary>توكن الدخول (client credentials). الإيصالات بتاخد توكن نقطة البيع (بسيريالها).</summary>
     static string Token(bool pos)
     {
-        string id = S("EtaClientId"), key = IdUrl + "|" + id + "|" + pos;
-        if (key == _tokenKey && DateTime.UtcNow < _tokenUntil) return _token;
+        string id = S("EtaClientId");
         var form = new FormUrlEncodedContent(new Dictionary<string, string>
         {
             ["grant_type"] = "client_credentials", ["client_id"] = id,
@@ -170,24 +165,20 @@ public static class EtaService
         var (status, text) = EInvoiceService.HttpSend(HttpMethod.Post, IdUrl + "/connect/token",
             pos ? new[] { ("posserial", S("EtaPosSerial")), ("pososversion", "windows") } : Array.Empty<(string, string)>(), form);
         if (status != 200) throw new InvalidOperationException(L.F("المصلحة رفضت بيانات الدخول ({0})", status) + " " + text);
-        JsonNode r = JsonNode.Parse(text)!;
-        _token = (string)r["access_token"]!;
-        _tokenUntil = DateTime.UtcNow.AddSeconds(((int?)r["expires_in"] ?? 3600) - 60);
-        _tokenKey = key;
-        return _token;
+        return (string)JsonNode.Parse(text)!["access_token"]!;
     }
 
     /// <summary>يبعت المستند لوحده في submission. المقبول بيرجع الـ UUID (والـ QR للفاتورة)،
-    /// والمرفوض بيرجع سبب المصلحة؛ أي رد تاني يفضل للمحاولة تاني.</summary>
-    public static EInvResult Send(TaxDoc doc)
+    /// والمرفوض بيرجع سبب المصلحة؛ أي رد تاني يفضل للمحاولة تاني.
+    /// tokens توكنات دورة الإرسال دي: كل نوع بيتطلب مرة واحدة أول ما يلزم.</summary>
+    public static EInvResult Send(TaxDoc doc, Dictionary<bool, string> tokens)
     {
         bool receipt = doc.DocType.StartsWith("receipt");
-        string token = Token(receipt);
+        if (!tokens.TryGetValue(receipt, out string? token)) tokens[receipt] = token = Token(receipt);
         var (status, text) = EInvoiceService.HttpSend(HttpMethod.Post,
             ApiUrl + (receipt ? "/api/v1/receiptsubmissions" : "/api/v1/documentsubmissions"),
             new[] { ("Authorization", "Bearer " + token) },
             new StringContent("{\"" + (receipt ? "receipts" : "documents") + "\":[" + doc.Payload + "]}", Encoding.UTF8, "application/json"));
-        if (status == 401) _tokenUntil = DateTime.MinValue; // التوكن اتلغى — المحاولة الجاية تاخد واحد جديد
 
         JsonNode? r = null;
         try { r = JsonNode.Parse(text); } catch (JsonException) { }

@@ -10,6 +10,12 @@ namespace BeldeRia.Core.Services;
 /// </summary>
 public static class AccountService
 {
+    private static void Guard()
+    {
+        if (!Session.Can(Perm.AccountsManage))
+            throw new InvalidOperationException(L.T("ليس لديك صلاحية إدارة الحسابات"));
+    }
+
     public static List<Account> GetActive()
     {
         using var db = Db.Create();
@@ -120,7 +126,7 @@ public static class AccountService
     /// <summary>A deposit into, or a withdrawal from, an account.</summary>
     public static void CashMove(int accountId, bool withdraw, decimal amount, string? notes)
     {
-        if (!Session.Can(Perm.AccountsManage)) throw new InvalidOperationException(L.T("ليس لديك صلاحية إدارة الحسابات"));
+        Guard();
         if (amount <= 0) throw new InvalidOperationException(L.T("المبلغ غير صحيح"));
         using var db = Db.Create();
         var acc = db.Accounts.First(a => a.Id == accountId);
@@ -132,7 +138,7 @@ public static class AccountService
     /// <summary>Adds or edits an account and returns it.</summary>
     public static Account Save(Account input)
     {
-        if (!Session.Can(Perm.AccountsManage)) throw new InvalidOperationException(L.T("ليس لديك صلاحية إدارة الحسابات"));
+        Guard();
         if (string.IsNullOrWhiteSpace(input.Name)) throw new InvalidOperationException(L.T("اكتب اسم الحساب"));
         using var db = Db.Create();
         var acc = input.Id == 0 ? new Account { CreatedAt = DateTime.Now } : db.Accounts.First(a => a.Id == input.Id);
@@ -152,7 +158,7 @@ public static class AccountService
     /// <summary>Moves money between two accounts as a pair of moves sharing a TransferId.</summary>
     public static void Transfer(int fromId, int toId, decimal amount, string? notes)
     {
-        if (!Session.Can(Perm.AccountsManage)) throw new InvalidOperationException(L.T("ليس لديك صلاحية إدارة الحسابات"));
+        Guard();
         if (fromId == toId) throw new InvalidOperationException(L.T("اختار حسابين مختلفين"));
         if (amount <= 0) throw new InvalidOperationException(L.T("المبلغ غير صحيح"));
         using var db = Db.Create();

@@ -103,6 +103,8 @@ public class StockTests : TestDb
         Assert.Equal((11.25m, 36000m), (Karat("24").StockWeight, Karat("24").StockCost));
         InventoryService.StockCount(k, 0, null);
         Assert.Equal((0m, 0m), (Karat("24").StockWeight, Karat("24").StockCost));
+        Piece("سبيكة", "24", 2);
+        Assert.Throws<InvalidOperationException>(() => InventoryService.RemoveStock(k, 1, MovementReason.MeltOut, null));
     }
 
     [Fact]

@@ -198,7 +198,7 @@ public static class InventoryService
         return LooseWeight(db, db.Karats.First(k => k.Id == karatId));
     }
 
-    private static decimal LooseWeight(DahabDbContext db, Karat karat)
+    internal static decimal LooseWeight(DahabDbContext db, Karat karat)
     {
         var pieces = (from i in db.Items
                       where i.KaratId == karat.Id && (i.Status == ItemStatus.InStock || i.Status == ItemStatus.Reserved)
@@ -390,9 +390,9 @@ public static class InventoryService
         using var db = Db.Create();
         using var tx = db.Database.BeginTransaction();
         var k = db.Karats.First(k => k.Id == karatId);
-        // This compares against the karat's whole StockWeight, which includes the weight of
-        // pieces, not against LooseWeight.
-        if (weight > k.StockWeight) throw new InvalidOperationException(L.F("الرصيد الحالي لعيار {0} هو {1:N3} جم فقط", k.Name, k.StockWeight));
+        // Only loose gold can go: the weight of pieces still on hand or reserved stays in stock.
+        var loose = LooseWeight(db, k);
+        if (weight > loose) throw new InvalidOperationException(L.F("الرصيد الحالي لعيار {0} هو {1:N3} جم فقط", k.Name, loose));
         AddMovement(db, k, -weight, reason, notes: notes);
         AuditService.Add(db, L.T("خصم ذهب من المخزون"), L.F("{0} — عيار {1} — {2:N3} جم — {3}", Display.Of(reason), k.Name, weight, notes));
         db.SaveChanges();

@@ -360,10 +360,10 @@ public static class ReportService
             var amount = g.Sum(e => e.Amount);
             // The budget scales with the period length. For example, a monthly budget of 3000 over
             // 1.5 months gives 4500.
-            var budget = Math.Round(g.Key.MonthlyBudget * monthsInPeriod, 2);
+            var budget = Math.Round((g.Key?.MonthlyBudget ?? 0) * monthsInPeriod, 2);
             // A positive difference means spending stayed under budget. It shows zero when no
             // budget is set.
-            t.Rows.Add(g.Key.Name, g.Count(), amount,
+            t.Rows.Add(g.Key?.Name ?? "", g.Count(), amount,
                 total > 0 ? Math.Round(amount / total * 100, 1) : 0,
                 budget, budget > 0 ? budget - amount : 0);
         }

@@ -85,8 +85,9 @@ public static class ShiftService
     public static ShiftClose Close(IEnumerable<CountRow> accounts, bool postCashDiff, IEnumerable<CountRow> karats, bool postGoldDiff, string? notes)
     {
         if (!Security.Session.Can(Security.Perm.ShiftClose)) throw new InvalidOperationException(L.T("ليس لديك صلاحية تقفيل الوردية"));
-        // The preview runs on its own context outside the transaction. Its period start and
-        // summary figures come from just before the close.
+        // The preview runs on its own context outside the transaction. Its period and summary
+        // figures come from just before the close; its end is the close time, so anything recorded
+        // after it falls in the next shift.
         var preview = Preview();
         var cash = accounts.Where(a => a.Counted != null).ToList();
         var gold = karats.Where(k => k.Counted != null).ToList();
@@ -113,7 +114,7 @@ public static class ShiftService
         {
             Number = number,
             OpenedAt = preview.From,
-            ClosedAt = DateTime.Now,
+            ClosedAt = preview.To,
             UserName = Session.UserName,
             SummaryJson = JsonSerializer.Serialize(preview.Summary.Select(s => new[] { s.Item1, s.Item2 })),
             CashJson = JsonSerializer.Serialize(cashNow.Select(a => new { a.Id, a.Name, a.Expected, a.Counted, a.Diff })),

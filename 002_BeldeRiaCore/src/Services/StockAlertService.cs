@@ -90,9 +90,12 @@ public static class StockAlertService
             lines.Add(L.F("رصيد عيار قل عن الحد: {0}",
                 string.Join("، ", karats.Select(k =>
                     L.F("{0} ({1:N1} جم)", k.Karat.Name, k.Weight)))));
-        var slow = SlowItems();
-        if (slow.Count > 0)
-            lines.Add(L.F("{0} قطعة راكدة بقالها أكتر من {1} يوم ما اتباعتش", slow.Count, SlowDays));
+        // Counted in the database, since SlowItems lists at most 1000 pieces.
+        var before = DateTime.Today.AddDays(-SlowDays);
+        int slow;
+        using (var db = Db.Create()) slow = db.Items.Count(i => i.Status == ItemStatus.InStock && i.CreatedAt < before);
+        if (slow > 0)
+            lines.Add(L.F("{0} قطعة راكدة بقالها أكتر من {1} يوم ما اتباعتش", slow, SlowDays));
         var overdue = DepositService.OverdueCount();
         if (overdue > 0)
             lines.Add(L.F("{0} أمانة عدّت ميعاد تسليمها", overdue));

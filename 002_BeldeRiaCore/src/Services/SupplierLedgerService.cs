@@ -150,10 +150,11 @@ public static class SupplierLedgerService
         using var tx = db.Database.BeginTransaction();
         var s = Supplier(db, supplierId);
         var karat = db.Karats.First(k => k.Id == karatId);
-        // The 0.0005 g tolerance absorbs rounding at three decimals, so a weight shown as equal to
-        // stock is still accepted.
-        if (weight > karat.StockWeight + 0.0005m)
-            throw new InvalidOperationException(L.F("الرصيد الحالي لعيار {0} هو {1:N3} جم فقط", karat.Name, karat.StockWeight));
+        // Only loose gold can be handed over. The 0.0005 g tolerance absorbs rounding at three
+        // decimals, so a weight shown as equal to the loose gold is still accepted.
+        var loose = InventoryService.LooseWeight(db, karat);
+        if (weight > loose + 0.0005m)
+            throw new InvalidOperationException(L.F("الرصيد الحالي لعيار {0} هو {1:N3} جم فقط", karat.Name, loose));
 
         // The negative weight makes handed-over gold reduce the gold balance the shop owes.
         var m = Add(db, s.Id, "gold_out", karat, -weight, 0, notes);
@@ -283,10 +284,11 @@ public static class SupplierLedgerService
         if (m.Kind is "gold_in" or "gold_out" && m.KaratId is { } kid)
         {
             var karat = db.Karats.First(k => k.Id == kid);
-            // Removing received gold must not push karat stock below zero. The same tolerance as
-            // DeliverGold applies.
-            if (m.Kind == "gold_in" && m.Weight > karat.StockWeight + 0.0005m)
-                throw new InvalidOperationException(L.F("الرصيد الحالي لعيار {0} هو {1:N3} جم فقط", karat.Name, karat.StockWeight));
+            // Removing received gold must not take more than the karat's loose gold. The same
+            // tolerance as DeliverGold applies.
+            var loose = InventoryService.LooseWeight(db, karat);
+            if (m.Kind == "gold_in" && m.Weight > loose + 0.0005m)
+                throw new InvalidOperationException(L.F("الرصيد الحالي لعيار {0} هو {1:N3} جم فقط", karat.Name, loose));
             InventoryService.AddMovement(db, karat, -m.Weight, MovementReason.Adjustment, null, null,
                 "SupplierMove", m.Id, L.F("حذف حركة مورد: {0} — {1}", KindName(m.Kind), s.Name));
         }

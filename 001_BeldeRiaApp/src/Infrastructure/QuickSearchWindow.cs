@@ -31,6 +31,7 @@ public sealed class QuickSearchWindow : Window
     private readonly ListBox _list;
     private readonly TextBlock _none;
     private readonly DispatcherTimer _debounce;
+    private bool _closing;
 
     private QuickSearchWindow(MainViewModel vm)
     {
@@ -76,9 +77,10 @@ public sealed class QuickSearchWindow : Window
         // placeholder updates right away.
         _box.TextChanged += (_, _) => { _placeholder.Visibility = _box.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed; _debounce.Stop(); _debounce.Start(); };
         PreviewKeyDown += OnKey;
-        // The popup closes when it loses activation. The IsVisible check skips Close when the
-        // popup is already hidden.
-        Deactivated += (_, _) => { if (IsVisible) Close(); };
+        // The popup closes when it loses activation. Close is skipped when the popup is already
+        // hidden or closing, as after Escape or opening a hit.
+        Closing += (_, _) => _closing = true;
+        Deactivated += (_, _) => { if (IsVisible && !_closing) Close(); };
         // The popup sits 90 units below the owner's top. The first Run has an empty query, so it
         // lists up to 8 screens.
         Loaded += (_, _) => { Top = Owner != null ? Owner.Top + 90 : Top; _box.Focus(); Run(); };

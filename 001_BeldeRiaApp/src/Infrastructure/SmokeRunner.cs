@@ -671,10 +671,10 @@ internal static partial class SmokeRunner
                 if (info is not null)
                 {
                     var last = 0d;
-                    // The Progress is created inside the pool task, so it captures no UI context.
-                    // Its callbacks do not queue onto the blocked UI thread.
+                    // Each report runs inline on the download's thread, so none is queued onto the
+                    // blocked UI thread and the last one is in before the download's task ends.
                     var path = System.Threading.Tasks.Task.Run(() => UpdateService.DownloadAsync(info,
-                        new Progress<double>(v => last = v), CancellationToken.None)).GetAwaiter().GetResult();
+                        new InlineProgress(v => last = v), CancellationToken.None)).GetAwaiter().GetResult();
                     Log($"update download: ok {new FileInfo(path).Length} bytes — progress {last:0.00}");
 
                     // A wrong hash means a corrupt or tampered file — must be refused.
@@ -1026,5 +1026,10 @@ internal static partial class SmokeRunner
         /// </summary>
         public override void Write(string message) { }
         public override void WriteLine(string message) { if (message is not null) log("BINDING: " + message); }
+    }
+
+    private sealed class InlineProgress(Action<double> report) : IProgress<double>
+    {
+        public void Report(double value) => report(value);
     }
 }

@@ -66,6 +66,9 @@ public partial class PieceEditViewModel : ObservableObject
             return;
         }
         Barcode = item.Barcode; Name = item.Name;
+        // A karat or category deactivated since is added to its list, so the piece keeps it.
+        if (Karats.All(k => k.Id != item.KaratId)) Karats.AddRange(PriceService.GetKarats(activeOnly: false).Where(k => k.Id == item.KaratId));
+        if (Categories.All(c => c.Id != item.CategoryId)) Categories.AddRange(InventoryService.GetCategories(activeOnly: false).Where(c => c.Id == item.CategoryId));
         Karat = Karats.FirstOrDefault(k => k.Id == item.KaratId);
         Category = Categories.FirstOrDefault(c => c.Id == item.CategoryId);
         GrossWeight = item.GrossWeight; StonesWeight = item.StonesWeight;

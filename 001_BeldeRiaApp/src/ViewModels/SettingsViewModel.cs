@@ -361,6 +361,11 @@ public partial class SettingsViewModel : ObservableObject
 
         var ok = Guard.Run(() =>
         {
+            // Throwing inside Guard.Run makes ok false, so nothing is saved and the restart,
+            // reload and messages below are skipped. Custom sizes must be at least 15 mm wide
+            // and 8 mm high.
+            if (LabelSize?.Value == "custom" && (LabelWidth < 15 || LabelHeight < 8))
+                throw new InvalidOperationException(L.T("مقاس التيكيت صغير جداً"));
             // Rows added with AddKarat start with an empty name and are dropped here if still
             // blank. Categories are passed on without this filter.
             PriceService.SaveKarats(Karats.Where(k => !string.IsNullOrWhiteSpace(k.Name)));
@@ -414,11 +419,6 @@ public partial class SettingsViewModel : ObservableObject
             AppSettings.ScaleBaud = ScaleBaud;
             AppSettings.TamaraEnabled = TamaraEnabled;
             AppSettings.TabbyEnabled = TabbyEnabled;
-
-            // Throwing inside Guard.Run makes ok false, so the restart, reload and messages below
-            // are skipped. Custom sizes must be at least 15 mm wide and 8 mm high.
-            if (LabelSize?.Value == "custom" && (LabelWidth < 15 || LabelHeight < 8))
-                throw new InvalidOperationException(L.T("مقاس التيكيت صغير جداً"));
             ApplyLabelSettings();
 
             Core.Services.AuditService.Log(L.T("تعديل الإعدادات"),

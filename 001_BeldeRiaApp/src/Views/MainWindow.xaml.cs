@@ -84,6 +84,7 @@ public partial class MainWindow : Window
         _loggingOut = true;
         _clock.Stop();
         _licenseTimer.Stop();
+        _einvTimer.Stop();
         _pricesTimer.Stop();
         AuthService.Logout();
         ScaleService.Instance.Stop();

@@ -40,8 +40,10 @@ public class EnglishTests : TestDb
         L.SetLanguage("en");
 
         var wrong = new List<string>();
-        foreach (var dir in new[] { "001_BeldeRiaApp/src", "002_BeldeRiaCore/src" })
-            foreach (var file in Directory.EnumerateFiles(Path.Combine(root, dir), "*", SearchOption.AllDirectories))
+        var sep = Path.DirectorySeparatorChar;
+        foreach (var dir in new[] { "001_BeldeRiaApp/src", "BeldeRia.Core" })
+            foreach (var file in Directory.EnumerateFiles(Path.Combine(root, dir), "*", SearchOption.AllDirectories)
+                         .Where(f => !f.Contains($"{sep}bin{sep}") && !f.Contains($"{sep}obj{sep}")))
             {
                 var text = File.ReadAllText(file);
                 var keys = file.EndsWith(".cs") ? code.Matches(text).Select(m => Regex.Unescape(m.Groups[1].Value))

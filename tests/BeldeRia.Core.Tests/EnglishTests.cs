@@ -41,7 +41,7 @@ public class EnglishTests : TestDb
 
         var wrong = new List<string>();
         var sep = Path.DirectorySeparatorChar;
-        foreach (var dir in new[] { "001_BeldeRiaApp/src", "BeldeRia.Core" })
+        foreach (var dir in new[] { "BeldeRia.App", "BeldeRia.Core" })
             foreach (var file in Directory.EnumerateFiles(Path.Combine(root, dir), "*", SearchOption.AllDirectories)
                          .Where(f => !f.Contains($"{sep}bin{sep}") && !f.Contains($"{sep}obj{sep}")))
             {

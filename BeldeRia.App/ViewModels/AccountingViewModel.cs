@@ -77,7 +77,7 @@ public partial class AccountingViewModel : ObservableObject
         // account by Id.
         var kept = EntryLines.Select(l => (Line: l, Id: l.Account?.Id)).ToList();
         Chart = AccountingService.Chart();
-        Parents = [new Option<int?>(null, L.T("— حساب رئيسي —")), .. Chart.Select(r => new Option<int?>(r.Account.Id, r.Account.Display1))];
+        Parents = [new Option<int?>(null, L.T("— حساب رئيسي —")), .. Chart.Select(r => new Option<int?>(r.Account.Id, r.Account.DisplayName))];
         PostingAccounts = WithAccounts(AccountingService.PostingAccounts(),
             Chart.Select(r => r.Account).Where(a => kept.Any(k => k.Id == a.Id)));
         foreach (var (line, accountId) in kept) line.Account = PostingAccounts.FirstOrDefault(a => a.Id == accountId);
@@ -124,7 +124,7 @@ public partial class AccountingViewModel : ObservableObject
     {
         if (!CanManage || SelectedRow == null) return;
         var a = SelectedRow.Account;
-        if (!Dialogs.Confirm(L.F("حذف الحساب {0}؟", a.Display1))) return;
+        if (!Dialogs.Confirm(L.F("حذف الحساب {0}؟", a.DisplayName))) return;
         if (!Guard.Run(() => AccountingService.DeleteAccount(a.Id))) return;
         NewAccount();
         LoadChart();

@@ -158,7 +158,7 @@ UPDATE "Roles" SET "Permissions" = "Permissions" || ',pawns.manage' WHERE "Permi
         if (row == null)
         {
             // قاعدة حديثة (EnsureCreated) — النموذج كامل
-            db.Settings.Add(new Setting { Key = "SchemaVersion", Value = 7.ToString() });
+            db.Settings.Add(new Setting { Key = "SchemaVersion", Value = "7" });
             db.SaveChanges();
             return;
         }

@@ -89,13 +89,13 @@ public static class EtaService
     /// بعد تسلسله بقواعد المصلحة والـ uuid فاضي، والإيصال بيشيل UUID اللي قبله.</summary>
     public static EInvBuilt BuildReceipt(EInvDoc d, string previousUuid)
     {
-        bool ret = d.Kind == "credit";
+        bool isReturn = d.Kind == "credit";
         string issued = Utc(d.IssuedLocal);
         var header = new JsonObject
         {
             ["dateTimeIssued"] = issued, ["receiptNumber"] = d.Number, ["uuid"] = "", ["previousUUID"] = previousUuid
         };
-        if (ret) header["referenceUUID"] = d.Ref?.Uuid ?? "";
+        if (isReturn) header["referenceUUID"] = d.Ref?.Uuid ?? "";
         header["currency"] = "EGP";
         header["exchangeRate"] = 0;
         JsonObject seller = new()
@@ -107,7 +107,7 @@ public static class EtaService
         var receipt = new JsonObject
         {
             ["header"] = header,
-            ["documentType"] = new JsonObject { ["receiptType"] = ret ? "R" : "S", ["typeVersion"] = "1.2" },
+            ["documentType"] = new JsonObject { ["receiptType"] = isReturn ? "R" : "S", ["typeVersion"] = "1.2" },
             ["seller"] = seller,
             ["buyer"] = new JsonObject { ["type"] = "P", ["id"] = d.Buyer.NationalId, ["name"] = d.Buyer.Name, ["mobileNumber"] = d.Buyer.Phone },
             ["itemData"] = new JsonArray(d.Lines.Select(l => (JsonNode)new JsonObject
@@ -123,7 +123,7 @@ public static class EtaService
         string uuid = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(Serialize(receipt.ToJsonString()))));
         header["uuid"] = uuid;
         string qr = $"https://invoicing.eta.gov.eg/receipts/search/{uuid}/share/{issued}#Total:{d.Total.ToString(Inv)},IssuerRIN:{S("EtaRin")}";
-        return new EInvBuilt(ret ? "receipt-return" : "receipt", uuid, "", qr, receipt.ToJsonString());
+        return new EInvBuilt(isReturn ? "receipt-return" : "receipt", uuid, "", qr, receipt.ToJsonString());
     }
 
     /// <summary>تسلسل المصلحة: كل خاصية "اسمها بالكابيتال" وبعدها قيمتها بين علامتين، والمصفوفة اسمها

@@ -24,7 +24,7 @@ public class GlAccount
     /// <summary>
     /// Code "1101" with Name "Cash" shows as "1101 — Cash".
     /// </summary>
-    [NotMapped] public string Display1 => $"{Code} — {Name}";
+    [NotMapped] public string DisplayName => $"{Code} — {Name}";
 }
 
 /// <summary>

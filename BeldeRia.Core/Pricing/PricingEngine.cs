@@ -87,14 +87,14 @@ public static class PricingEngine
         // applied. For example, MakingAndStamp with net making 1,000, stamp 50 and rate 14 gives
         // base 1,050 and tax 147.
         var rate = tax.Base == TaxBase.None ? 0m : tax.Rate;
-        var tax_ = Money(taxBase * rate / 100m);
+        var taxAmount = Money(taxBase * rate / 100m);
 
         return new LineResult
         {
             NetWeight = netWeight, GoldValue = goldValue, MakingAmount = making,
             Discount = discount, StonesValue = stones, StampFee = stamp,
-            TaxBase = taxBase, TaxRate = rate, TaxAmount = tax_,
-            LineTotal = goldValue + netMaking + stones + stamp + tax_
+            TaxBase = taxBase, TaxRate = rate, TaxAmount = taxAmount,
+            LineTotal = goldValue + netMaking + stones + stamp + taxAmount
         };
     }
 

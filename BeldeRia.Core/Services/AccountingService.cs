@@ -25,7 +25,7 @@ public static class AccountingService
     public const string Cogs = "5101", Expenses = "5201", CashDiff = "5301", StockDiff = "5302";
 
     // حسابات اتضافت للدليل بعد التشغيل الأول — دليل موجود من قبل بيتضاف عليه اللي ناقص منها
-    private static readonly string[] AddedCodes = ["1302", "1303", "4203"];
+    private static readonly string[] AddedCodes = [PawnLoans, Installments, PawnIncome];
 
     /// <summary>الربط المحاسبي مفعّل ولا لأ (إعداد على الجهاز).</summary>
     public static bool Enabled
@@ -340,7 +340,7 @@ public static class AccountingService
         // A known linked account's type wins. With no account, or an id not found, the payment
         // method decides.
         string MoneyAcc(int? accountId, PaymentMethod m) => accountId is { } aid && accTypes.TryGetValue(aid, out var t) ? TypeAccount(t) : MethodAccount(m);
-        var days = new SortedDictionary<DateTime, List<(string Acc, decimal D, decimal K, string Memo)>>();
+        var days = new SortedDictionary<DateTime, List<(string Acc, decimal Debit, decimal Credit, string Memo)>>();
         // A positive amount becomes a debit and a negative one a credit. Amounts are rounded to 2
         // places and zero is dropped. Entries are bucketed by calendar date, and the
         // SortedDictionary numbers days in date order.
@@ -435,7 +435,7 @@ public static class AccountingService
 
         foreach (var m in db.StockMovements.AsNoTracking().Where(m => m.CreatedAt >= start && m.CreatedAt < end).ToList())
         {
-            var (to2, memo) = m.Reason switch
+            var (contra, memo) = m.Reason switch
             {
                 MovementReason.OpeningBalance => (Capital, L.T("رصيد ذهب افتتاحي")),
                 MovementReason.Supply => (Suppliers, L.T("توريد ذهب")),
@@ -444,11 +444,11 @@ public static class AccountingService
                 MovementReason.PawnForfeit => (PawnLoans, L.T("رهونات اتصرف فيها المحل")),
                 _ => ("", ""),
             };
-            if (to2 == "") continue;
+            if (contra == "") continue;
             // Inventory follows the sign of CostValue, so outgoing stock credits Inventory.
             // Reasons not listed are skipped.
             S(m.CreatedAt, Inventory, m.CostValue, memo);
-            S(m.CreatedAt, to2, -m.CostValue, memo);
+            S(m.CreatedAt, contra, -m.CostValue, memo);
         }
 
         // Deleting the old auto entries and adding the new ones share this transaction. If Code()
@@ -462,11 +462,11 @@ public static class AccountingService
         // Only auto entries for the covered days are removed; manual entries are never touched.
         db.JournalEntries.RemoveRange(db.JournalEntries.Include(e => e.Lines).Where(e => e.Source == "auto" && e.AutoKey != null && keys.Contains(e.AutoKey)));
         db.SaveChanges();
-        JournalLine ToLine(IGrouping<(string Acc, bool Db_, string Memo), (string Acc, decimal D, decimal K, string Memo)> g) => new()
+        JournalLine ToLine(IGrouping<(string Acc, bool IsDebit, string Memo), (string Acc, decimal Debit, decimal Credit, string Memo)> g) => new()
         {
             GlAccountId = Code(g.Key.Acc),
-            Debit = g.Sum(x => x.D),
-            Credit = g.Sum(x => x.K),
+            Debit = g.Sum(x => x.Debit),
+            Credit = g.Sum(x => x.Credit),
             Memo = g.Key.Memo,
         };
         // Read after the deletion is saved, so numbering continues from the highest remaining
@@ -477,7 +477,7 @@ public static class AccountingService
         {
             // Lines are grouped by account, side and memo, so a debit and a credit to the same
             // account stay as two lines instead of netting. Rows that sum to zero are dropped.
-            var lines = l.GroupBy(x => (x.Acc, Db_: x.D > 0, x.Memo)).Select(ToLine).Where(x => x.Debit != 0 || x.Credit != 0).ToList();
+            var lines = l.GroupBy(x => (x.Acc, IsDebit: x.Debit > 0, x.Memo)).Select(ToLine).Where(x => x.Debit != 0 || x.Credit != 0).ToList();
             if (lines.Count == 0) continue;
             // Each amount is rounded to 2 places on its own in S. Source values with more
             // decimals, such as a sale total and its tax, can leave a day off by a cent. That

@@ -38,18 +38,18 @@ public static class CustomerService
 
         return customers.Select(c =>
         {
-            var mineInvoices = invoices.Where(i => i.CustomerId == c.Id).ToList();
-            var totalPurchases = mineInvoices.Sum(i => i.SaleTotal);
+            var customerInvoices = invoices.Where(i => i.CustomerId == c.Id).ToList();
+            var totalPurchases = customerInvoices.Sum(i => i.SaleTotal);
             // Balance is the credit left on active invoices minus every recorded payment, so an
             // overpaid customer shows a negative balance.
-            var balance = mineInvoices.Sum(i => i.CreditAmount) - payments.Where(p => p.CustomerId == c.Id).Sum(p => p.Amount);
+            var balance = customerInvoices.Sum(i => i.CreditAmount) - payments.Where(p => p.CustomerId == c.Id).Sum(p => p.Amount);
             return new CustomerSummary
             {
                 Customer = c,
-                InvoicesCount = mineInvoices.Count,
+                InvoicesCount = customerInvoices.Count,
                 TotalPurchases = totalPurchases,
                 Balance = balance,
-                LastVisit = mineInvoices.Count > 0 ? mineInvoices.Max(i => i.CreatedAt) : null
+                LastVisit = customerInvoices.Count > 0 ? customerInvoices.Max(i => i.CreatedAt) : null
             };
         }).ToList();
     }

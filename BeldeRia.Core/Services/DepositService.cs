@@ -55,14 +55,14 @@ public static class DepositService
         // An explicit CustomerId wins. If that id matches no customer, the phone is not tried and
         // the deposit stays unlinked.
         var cid = input.CustomerId;
-        var ch = cid != null ? db.Customers.FirstOrDefault(c => c.Id == cid)
+        var customer = cid != null ? db.Customers.FirstOrDefault(c => c.Id == cid)
                : phone != null ? db.Customers.FirstOrDefault(c => c.Phone == phone) : null;
         // One timestamp feeds both the number's year and ReceivedAt, so they always agree.
         var now = DateTime.Now;
         var d = new CustomerDeposit
         {
             Number = NextNumber(db, now),
-            CustomerId = ch?.Id,
+            CustomerId = customer?.Id,
             CustomerName = input.CustomerName.Trim(), CustomerPhone = phone,
             Kind = input.Kind, KaratId = input.KaratId, Weight = PricingEngine.Weight(input.Weight),
             Pieces = input.Pieces, Description = input.Description.Trim(),

@@ -61,7 +61,7 @@ public static class ExpenseService
             throw new InvalidOperationException(L.T("المبلغ يجب أن يكون أكبر من صفر"));
 
         using var db = Db.Create();
-        using var ct = db.Database.BeginTransaction();
+        using var tx = db.Database.BeginTransaction();
         var category = db.ExpenseCategories.First(c => c.Id == input.CategoryId);
         var e = new Expense
         {
@@ -85,7 +85,7 @@ public static class ExpenseService
                 string.IsNullOrEmpty(e.Description) ? category.Name : category.Name + " — " + e.Description,
                 occurredAt: e.Date);
         db.SaveChanges();
-        ct.Commit();
+        tx.Commit();
     }
 
     public static void DeleteExpense(int id)

@@ -217,18 +217,18 @@ public static class InventoryService
         if (fromLoose)
         {
             // الذهب السايب لازم يكفي وزن القطعة
-            var k0 = db.Karats.First(x => x.Id == input.KaratId);
+            var karat = db.Karats.First(x => x.Id == input.KaratId);
             // This is computed the same way as the piece's NetWeight below, so the check matches
             // the weight that is stored.
             var needed = PricingEngine.Weight(input.GrossWeight - input.StonesWeight);
-            var loose = LooseWeight(db, k0);
+            var loose = LooseWeight(db, karat);
             // The check allows the piece to exceed the loose weight by up to 0.0005 g.
             if (needed > loose + 0.0005m)
                 throw new InvalidOperationException(
-                    L.F("الوزن السائب لعيار {0} هو {1:N3} جم بس — وزن القطعة الصافي {2:N3} جم. لو القطعة ذهب جديد شيل علامة «من الوزن السائب».", k0.Name, loose, needed));
+                    L.F("الوزن السائب لعيار {0} هو {1:N3} جم بس — وزن القطعة الصافي {2:N3} جم. لو القطعة ذهب جديد شيل علامة «من الوزن السائب».", karat.Name, loose, needed));
             // القطعة من الذهب السايب — بنورّثها متوسط تكلفة العيار لو ملهاش تكلفة
-            if (input.CostPerGram <= 0 && k0.StockWeight > 0)
-                input.CostPerGram = Math.Round(k0.StockCost / k0.StockWeight, 2);
+            if (input.CostPerGram <= 0 && karat.StockWeight > 0)
+                input.CostPerGram = Math.Round(karat.StockCost / karat.StockWeight, 2);
         }
 
         var barcode = string.IsNullOrWhiteSpace(input.Barcode) ? GenerateBarcode() : input.Barcode.Trim();

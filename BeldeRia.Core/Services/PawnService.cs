@@ -306,7 +306,7 @@ public static class PawnService
         using var db = Db.Create();
         // Comparing against tomorrow's date counts pawns due today, the same day Forfeit starts
         // allowing them.
-        var today = DateTime.Today.AddDays(1);
-        return db.Pawns.Count(p => p.Status == PawnStatus.Active && p.DueDate != null && p.DueDate < today);
+        var tomorrow = DateTime.Today.AddDays(1);
+        return db.Pawns.Count(p => p.Status == PawnStatus.Active && p.DueDate != null && p.DueDate < tomorrow);
     }
 }

@@ -234,14 +234,14 @@ public static class ReportService
         foreach (var g in lines.GroupBy(l => new { l.KaratId, l.KaratName, l.KaratPurity })
             .OrderByDescending(g => g.Key.KaratPurity))
         {
-            var sa = g.Where(l => l.Direction == LineDirection.Sell).ToList();
+            var sales = g.Where(l => l.Direction == LineDirection.Sell).ToList();
             var buy = g.Where(l => l.Direction == LineDirection.Buy).ToList();
             // Bought minus sold, so a positive value means stock grew. For example, 10 g bought
             // and 25 g sold gives -15 g.
-            var netWeight = buy.Sum(l => l.NetWeight) - sa.Sum(l => l.NetWeight);
-            t.Rows.Add(L.F("عيار {0}", g.Key.KaratName), sa.Sum(l => l.NetWeight),
-                sa.Sum(l => l.GoldValue), sa.Sum(l => l.MakingAmount - l.Discount), sa.Sum(l => l.TaxAmount),
-                sa.Sum(l => l.LineTotal), buy.Sum(l => l.NetWeight), buy.Sum(l => l.LineTotal),
+            var netWeight = buy.Sum(l => l.NetWeight) - sales.Sum(l => l.NetWeight);
+            t.Rows.Add(L.F("عيار {0}", g.Key.KaratName), sales.Sum(l => l.NetWeight),
+                sales.Sum(l => l.GoldValue), sales.Sum(l => l.MakingAmount - l.Discount), sales.Sum(l => l.TaxAmount),
+                sales.Sum(l => l.LineTotal), buy.Sum(l => l.NetWeight), buy.Sum(l => l.LineTotal),
                 netWeight, PricingEngine.Equivalent21(netWeight, g.Key.KaratPurity));
         }
 

@@ -140,7 +140,7 @@ public static class RfidService
         }
 
         // المخزون المتوقع بعد الفلاتر
-        var extra = items.Where(i => i.Status == ItemStatus.InStock || i.Status == ItemStatus.Reserved)
+        var expected = items.Where(i => i.Status == ItemStatus.InStock || i.Status == ItemStatus.Reserved)
             .Where(i => (!karatId.HasValue || i.KaratId == karatId)
                      && (!categoryId.HasValue || i.CategoryId == categoryId)
                      && (string.IsNullOrWhiteSpace(location) || string.Equals(i.Location?.Trim(), location.Trim(), StringComparison.OrdinalIgnoreCase)))
@@ -149,8 +149,8 @@ public static class RfidService
         return new RfidCountResult
         {
             Reads = readList.Count,
-            Found = extra.Where(i => seen.Contains(i.Id)).OrderBy(i => i.Barcode).ToList(),
-            Missing = extra.Where(i => !seen.Contains(i.Id)).OrderBy(i => i.Barcode).ToList(),
+            Found = expected.Where(i => seen.Contains(i.Id)).OrderBy(i => i.Barcode).ToList(),
+            Missing = expected.Where(i => !seen.Contains(i.Id)).OrderBy(i => i.Barcode).ToList(),
             NotInStock = items.Where(i => seen.Contains(i.Id) && (i.Status == ItemStatus.Sold || i.Status == ItemStatus.Removed))
                               .OrderBy(i => i.Barcode).ToList(),
             Unknown = unknown,

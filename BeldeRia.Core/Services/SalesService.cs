@@ -229,12 +229,12 @@ public static class SalesService
         else
         {
             var due = -invoice.NetTotal;                               // shop pays the customer
-            var payCash = r.PaidCash + r.PaidCard + r.PaidTransfer;
+            var payout = r.PaidCash + r.PaidCard + r.PaidTransfer;
             // Nothing entered means the whole payout goes out as cash. Otherwise the split must
             // equal the amount due exactly. Amounts are stored negative because money leaves the
             // shop: a 1,500 payout split 1,000 cash and 500 transfer is stored as −1,000 and −500.
-            if (payCash == 0) invoice.PaidCash = -due;
-            else if (payCash == due) { invoice.PaidCash = -r.PaidCash; invoice.PaidCard = -r.PaidCard; invoice.PaidTransfer = -r.PaidTransfer; }
+            if (payout == 0) invoice.PaidCash = -due;
+            else if (payout == due) { invoice.PaidCash = -r.PaidCash; invoice.PaidCard = -r.PaidCard; invoice.PaidTransfer = -r.PaidTransfer; }
             else throw new InvalidOperationException(L.F("المبلغ المصروف للعميل يجب أن يساوي {0:N2}", due));
         }
 
@@ -244,7 +244,7 @@ public static class SalesService
         if (invoice.Type != InvoiceType.Sale) invoice.CustomerTaxId = null;
         // Tax-reported sales take their number from the e-invoice sequence. All other invoices use
         // the local per-year sequence.
-        invoice.Number = sendTax ? EInvoiceService.NextNumber(db, "invoice", invoice.CreatedAt).Item3 : NextNumber(db, invoice.Type, invoice.CreatedAt);
+        invoice.Number = sendTax ? EInvoiceService.NextNumber(db, "invoice", invoice.CreatedAt).Number : NextNumber(db, invoice.Type, invoice.CreatedAt);
         db.Invoices.Add(invoice);
         // The first save assigns invoice.Id. The movement RefIds, the SoldInvoiceId links and the
         // ledger posting all need it. Everything stays inside the transaction, so a later failure
@@ -299,8 +299,8 @@ public static class SalesService
             .Where(m => m.RefType == "invoice" && m.RefId == invoiceId)
             .ToList()
             .GroupBy(m => m.Account.Name)
-            .Select(g => (g.Key, g.Sum(m => m.Amount)))
-            .Where(x => x.Item2 != 0)
+            .Select(g => (Account: g.Key, Amount: g.Sum(m => m.Amount)))
+            .Where(x => x.Amount != 0)
             .ToList();
     }
 
@@ -433,7 +433,7 @@ public static class SalesService
                           || (i.CustomerPhone != null && i.CustomerPhone.Contains(s)) || i.UserName.Contains(s));
         }
         // AsSplitQuery runs one query per collection instead of the join product.
-        return q.OrderByDescending(i => i.Id).AsSplitQuery().ToList();     // one query per collection, not the join product
+        return q.OrderByDescending(i => i.Id).AsSplitQuery().ToList();
     }
 
     public static Invoice GetInvoice(int id)

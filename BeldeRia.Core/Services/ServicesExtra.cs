@@ -35,10 +35,10 @@ public static class DashboardService
             .ToList();
         // Unlike the expense filter, this one has no upper bound; it takes every fetched invoice
         // created at or after midnight today.
-        var today_inv = invoices.Where(i => i.CreatedAt >= today).ToList();
+        var todayInvoices = invoices.Where(i => i.CreatedAt >= today).ToList();
         // البيع اليوم: سطور البيع والشراء منفصلة (فاتورة خليطة)
-        var todaySellLines = today_inv.SelectMany(i => i.Lines).Where(l => l.Direction == LineDirection.Sell).ToList();
-        var todayBuyLines = today_inv.SelectMany(i => i.Lines).Where(l => l.Direction == LineDirection.Buy).ToList();
+        var todaySellLines = todayInvoices.SelectMany(i => i.Lines).Where(l => l.Direction == LineDirection.Sell).ToList();
+        var todayBuyLines = todayInvoices.SelectMany(i => i.Lines).Where(l => l.Direction == LineDirection.Buy).ToList();
         // Amounts are pulled into memory before summing because SQLite has no decimal type to
         // aggregate in SQL. If there are no expenses, the sum is 0.
         var todayExpenses = db.Expenses
@@ -80,7 +80,7 @@ public static class DashboardService
         return new DashboardSnapshot
         {
             Balances = balances,
-            TodayInvoices = today_inv.Count,
+            TodayInvoices = todayInvoices.Count,
             TodaySales = todaySellLines.Sum(l => l.LineTotal),
             TodaySoldWeight = todaySellLines.Sum(l => l.NetWeight),
             TodayMaking = todaySellLines.Sum(l => l.MakingAmount - l.Discount),
@@ -188,12 +188,12 @@ public static class DemoDataService
 
         // The categories below must already exist under these localized names.
         var expCats = ExpenseService.GetCategories(false);
-        ExpenseCategory C(string c) => expCats.First(x => x.Name == c);
+        ExpenseCategory CategoryByName(string n) => expCats.First(x => x.Name == n);
         // All four expenses are dated today, so today's expenses add up to 41,200.
-        ExpenseService.AddExpense(new Expense { CategoryId = C(L.T("إيجار")).Id, Amount = 15000, Date = DateTime.Today, Description = L.T("إيجار الشهر") });
-        ExpenseService.AddExpense(new Expense { CategoryId = C(L.T("مرتبات")).Id, Amount = 24000, Date = DateTime.Today, Description = L.T("مرتبات البائعين") });
-        ExpenseService.AddExpense(new Expense { CategoryId = C(L.T("كهرباء ومياه")).Id, Amount = 1850, Date = DateTime.Today, Description = L.T("فاتورة الكهرباء") });
-        ExpenseService.AddExpense(new Expense { CategoryId = C(L.T("ضيافة")).Id, Amount = 350, Date = DateTime.Today, Description = L.T("ضيافة العملاء") });
+        ExpenseService.AddExpense(new Expense { CategoryId = CategoryByName(L.T("إيجار")).Id, Amount = 15000, Date = DateTime.Today, Description = L.T("إيجار الشهر") });
+        ExpenseService.AddExpense(new Expense { CategoryId = CategoryByName(L.T("مرتبات")).Id, Amount = 24000, Date = DateTime.Today, Description = L.T("مرتبات البائعين") });
+        ExpenseService.AddExpense(new Expense { CategoryId = CategoryByName(L.T("كهرباء ومياه")).Id, Amount = 1850, Date = DateTime.Today, Description = L.T("فاتورة الكهرباء") });
+        ExpenseService.AddExpense(new Expense { CategoryId = CategoryByName(L.T("ضيافة")).Id, Amount = 350, Date = DateTime.Today, Description = L.T("ضيافة العملاء") });
     }
 }
 

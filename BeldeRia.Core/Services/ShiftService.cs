@@ -116,7 +116,7 @@ public static class ShiftService
             OpenedAt = preview.From,
             ClosedAt = preview.To,
             UserName = Session.UserName,
-            SummaryJson = JsonSerializer.Serialize(preview.Summary.Select(s => new[] { s.Item1, s.Item2 })),
+            SummaryJson = JsonSerializer.Serialize(preview.Summary.Select(s => new[] { s.Label, s.Value })),
             CashJson = JsonSerializer.Serialize(cashNow.Select(a => new { a.Id, a.Name, a.Expected, a.Counted, a.Diff })),
             GoldJson = JsonSerializer.Serialize(goldNow.Select(k => new { k.Id, k.Name, k.Expected, k.Counted, k.Diff })),
             CashDiff = cashNow.Sum(a => a.Diff ?? 0),

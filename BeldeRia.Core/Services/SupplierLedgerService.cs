@@ -183,9 +183,9 @@ public static class SupplierLedgerService
         var s = Supplier(db, supplierId);
         // Positive means owed by the shop. A charge raises it, a receipt of money from the
         // supplier raises it, and a payment lowers it.
-        var move = kind == "payment" ? -amount : amount;     // دفعة للمورد بتنقص ما علينا
+        var money = kind == "payment" ? -amount : amount;     // دفعة للمورد بتنقص ما علينا
 
-        var m = Add(db, s.Id, kind, null, 0, move, notes);
+        var m = Add(db, s.Id, kind, null, 0, money, notes);
         // A charge only records a debt, so it never touches a cash account.
         if (kind != "charge")
         {

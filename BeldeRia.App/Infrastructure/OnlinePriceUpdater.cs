@@ -122,7 +122,7 @@ public static class OnlinePriceUpdater
         if (prices.Count == 0) return 0;
         // تغيّر أكبر من 15% = غالباً عيب في الموقع أو في عملة هذا الجهاز: لا نُطبّقه آلياً
         if (prices.Any(p => p.karat.SellPrice > 0
-                            && Math.Abs((p.sell - p.karat.SellPrice) / p.karat.SellPrice) > (decimal)0.15))
+                            && Math.Abs((p.sell - p.karat.SellPrice) / p.karat.SellPrice) > 0.15m))
         {
             AuditService.Log(L.T("تحديث الأسعار التلقائي"),
                 L.T("تم إيقاف التحديث: تغيّر أكبر من 15% عن السعر الحالي — حدّث الأسعار يدوياً وراجع عملة المحل"));

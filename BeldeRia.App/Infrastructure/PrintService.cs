@@ -91,7 +91,7 @@ public static class PrintService
         // as if it had none. Only sale invoices ever get tax documents.
         try
         {
-            return inv.Type == InvoiceType.Sale ? EInvoiceService.MainDocs(inv.Id)! : (null, null);
+            return inv.Type == InvoiceType.Sale ? EInvoiceService.MainDocs(inv.Id) : (null, null);
         }
         catch { return (null, null); }
     }
@@ -431,8 +431,8 @@ public static class PrintService
             // This is true for every line that is not a sale. Such lines close with a rule under
             // their figures row. Sale lines leave that rule off because the breakdown row below
             // them carries it.
-            bool detail = buyLine || l.Direction != LineDirection.Sell;
-            var b = detail ? new Thickness(0, 0, 0, 0.5) : new Thickness(0);
+            bool notSale = buyLine || l.Direction != LineDirection.Sell;
+            var b = notSale ? new Thickness(0, 0, 0, 0.5) : new Thickness(0);
             Row(items,
                 Plain(l.KaratName, border: b),
                 Plain(Num.Weight(l.NetWeight) + L.T(" جم"), border: b),
@@ -440,7 +440,7 @@ public static class PrintService
                 Plain(Num.Money(l.LineTotal), border: b, bold: true, align: TextAlignment.Right));
             // Only sale lines get the gold/making breakdown row. Tax is appended to it only when
             // positive.
-            if (!detail)
+            if (!notSale)
                 Row(items, Plain(L.F("ذهب {0}  ·  مصنعية {1}", Num.Money(l.GoldValue), Num.Money(l.NetMaking))
                                  + (l.TaxAmount > 0 ? L.F("  ·  ضريبة {0}", Num.Money(l.TaxAmount)) : ""), 8.5,
                     align: TextAlignment.Left,
@@ -471,15 +471,15 @@ public static class PrintService
         var payments = PaymentLines(inv);
         if (payments.Count > 0)
         {
-            var keys = NewTable(1.4, 1);
+            var pay = NewTable(1.4, 1);
             foreach (var (name, amount) in payments)
             {
                 // The deferred row is recognised by its translated label, so this text must match
                 // the one in PaymentLines.
                 bool deferred = name == L.T("المتبقي (آجل)");
-                Row(keys, Plain(name, fg: Soft), Plain(amount, bold: deferred, align: TextAlignment.Right));
+                Row(pay, Plain(name, fg: Soft), Plain(amount, bold: deferred, align: TextAlignment.Right));
             }
-            doc.Blocks.Add(keys);
+            doc.Blocks.Add(pay);
         }
 
         // Purchase and exchange receipts carry a customer signature line; sale receipts do not.
@@ -561,12 +561,11 @@ public static class PrintService
 
         // An empty paragraph with a 1-point font is used as a rule. The tiny font keeps its own
         // height negligible, so only the bottom border shows.
-        var gold = new Paragraph
+        doc.Blocks.Add(new Paragraph
         {
             BorderBrush = Gold, BorderThickness = new Thickness(0, 0, 0, 2),
             Margin = new Thickness(0, 6, 0, 10), FontSize = 1,
-        };
-        doc.Blocks.Add(gold);
+        });
 
         // بيانات الفاتورة
         var info = NewTable(1, 1.6, 1, 1.6);
@@ -591,10 +590,10 @@ public static class PrintService
         string[] cols = { "#", L.T("البيان"), L.T("العيار"), L.T("الوزن"), L.T("سعر الجرام"),
                           L.T("قيمة الذهب"), L.T("المصنعية"), L.T("الضريبة"), L.T("الإجمالي") };
         var items = NewTable(0.35, 2.4, 0.7, 0.95, 1, 1.15, 1, 0.9, 1.25);
-        var head_pad = new Thickness(4);
+        var itemPad = new Thickness(4);
         // Headers from the weight column onward are right-aligned to sit over the numeric values.
         Row(items, cols.Select((h, i) => Plain(h, 10.5, true,
-            i >= 3 ? TextAlignment.Right : TextAlignment.Left, Brushes.White, HeadBg, head_pad)).ToArray());
+            i >= 3 ? TextAlignment.Right : TextAlignment.Left, Brushes.White, HeadBg, itemPad)).ToArray());
         int rowIndex = 0;
         foreach (var l in inv.Lines)
         {
@@ -603,15 +602,15 @@ public static class PrintService
             Brush? zebra = rowIndex % 2 == 0 ? Zebra : null;
             string desc = (l.Direction == LineDirection.Buy ? L.T("شراء: ") : "") + l.Description;
             Row(items,
-                Plain(rowIndex.ToString(), fg: Soft, bg: zebra, padding: head_pad),
-                Plain(desc, bold: true, bg: zebra, padding: head_pad),
-                Plain(l.KaratName, bg: zebra, padding: head_pad),
-                Plain(Num.Weight(l.NetWeight), align: TextAlignment.Right, bg: zebra, padding: head_pad),
-                Plain(Num.Money(l.PricePerGram), align: TextAlignment.Right, bg: zebra, padding: head_pad),
-                Plain(Num.Money(l.GoldValue), align: TextAlignment.Right, bg: zebra, padding: head_pad),
-                Plain(Num.Money(l.NetMaking), align: TextAlignment.Right, bg: zebra, padding: head_pad),
-                Plain(Num.Money(l.TaxAmount), align: TextAlignment.Right, bg: zebra, padding: head_pad),
-                Plain(Num.Money(l.LineTotal), bold: true, align: TextAlignment.Right, bg: zebra, padding: head_pad));
+                Plain(rowIndex.ToString(), fg: Soft, bg: zebra, padding: itemPad),
+                Plain(desc, bold: true, bg: zebra, padding: itemPad),
+                Plain(l.KaratName, bg: zebra, padding: itemPad),
+                Plain(Num.Weight(l.NetWeight), align: TextAlignment.Right, bg: zebra, padding: itemPad),
+                Plain(Num.Money(l.PricePerGram), align: TextAlignment.Right, bg: zebra, padding: itemPad),
+                Plain(Num.Money(l.GoldValue), align: TextAlignment.Right, bg: zebra, padding: itemPad),
+                Plain(Num.Money(l.NetMaking), align: TextAlignment.Right, bg: zebra, padding: itemPad),
+                Plain(Num.Money(l.TaxAmount), align: TextAlignment.Right, bg: zebra, padding: itemPad),
+                Plain(Num.Money(l.LineTotal), bold: true, align: TextAlignment.Right, bg: zebra, padding: itemPad));
         }
         // The last row gets a heavier bottom rule. The header row always exists, so with no lines
         // the rule falls under the header.
@@ -678,8 +677,7 @@ public static class PrintService
             codes.Blocks.Add(QrBlock(taxInv!.Qr!, 30 * Mm));
         // The barcode encodes the same number printed at the top, the tax number when it differs
         // from the internal one.
-        var bc = BarcodeBlock(PrintNumber(inv, taxInv), 55 * Mm, 11 * Mm);
-        codes.Blocks.Add(bc);
+        codes.Blocks.Add(BarcodeBlock(PrintNumber(inv, taxInv), 55 * Mm, 11 * Mm));
         Row(bottom, note, codes);
         doc.Blocks.Add(bottom);
 

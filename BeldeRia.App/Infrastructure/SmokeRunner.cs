@@ -199,8 +199,8 @@ internal static partial class SmokeRunner
             // exist or First throws.
             AccountingService.SaveEntry(0, DateTime.Today.AddDays(-30), L.IsEnglish ? "Opening capital" : "رأس المال الافتتاحي", new List<JournalLineInput>
             {
-                new JournalLineInput(accounts.First(a => a.Code == "1101").Id, 250000, 0),
-                new JournalLineInput(accounts.First(a => a.Code == "3101").Id, 0, 250000)
+                new JournalLineInput(accounts.First(a => a.Code == AccountingService.Cash).Id, 250000, 0),
+                new JournalLineInput(accounts.First(a => a.Code == AccountingService.Capital).Id, 0, 250000)
             });
             AccountingService.GenerateAuto(DateTime.Today.AddDays(-30), DateTime.Today);
         }
@@ -224,13 +224,13 @@ internal static partial class SmokeRunner
                 EInvoiceService.SetSecret("EtaClientSecret", "demo");
                 EInvoiceService.Enabled = true;
                 EInvoiceService.Mode = "selected";
-                var kk = PriceService.GetKarats(false).First(k => k.Name == "21");
-                var line = new LineInput { GrossWeight = 8.4m, PricePerGram = kk.SellPrice, MakingType = MakingType.PerGram, MakingValue = 150m };
+                var k21 = PriceService.GetKarats(false).First(k => k.Name == "21");
+                var line = new LineInput { GrossWeight = 8.4m, PricePerGram = k21.SellPrice, MakingType = MakingType.PerGram, MakingValue = 150m };
                 // Cash is exactly the one line's total, so the invoice is fully paid in cash.
                 var tot = PricingEngine.Calculate(line, AppSettings.Tax).LineTotal;
                 var inv = SalesService.CreateInvoice(new InvoiceRequest
                 {
-                    Lines = { new InvoiceLineRequest { KaratId = kk.Id, Input = line } },
+                    Lines = { new InvoiceLineRequest { KaratId = k21.Id, Input = line } },
                     PaidCash = tot, SendTax = true, CustomerName = "سارة", CustomerPhone = "01005556677"
                 });
                 RenderInvoice(SalesService.GetInvoice(inv.Id), "80mm", 1250, Path.Combine(outDir, "00r-receipt-einvoice.png"));
@@ -308,7 +308,7 @@ internal static partial class SmokeRunner
         if (guide == "1" || guide == "live")
             try
             {
-                if (Environment.GetEnvironmentVariable("BELDERIA_SMOKE_GUIDE") == "live")
+                if (guide == "live")
                     LiveGuide.Run(w, vm, outDir);
                 else
                     GuideShots(w, vm, outDir, Log);
@@ -552,7 +552,7 @@ internal static partial class SmokeRunner
                 (ZXing.BarcodeFormat.CODE_128, "GF-2026-77")
             })
             {
-                var w128 = new ZXing.BarcodeWriterPixelData
+                var pixels = new ZXing.BarcodeWriterPixelData
                 {
                     Format = format,
                     Options = new ZXing.Common.EncodingOptions { Width = 640, Height = 260, Margin = 20 }
@@ -560,8 +560,8 @@ internal static partial class SmokeRunner
                 // The pixel data has four bytes per pixel, so the stride is width × 4. 640 px
                 // makes 2,560 bytes a row.
                 var bmp = System.Windows.Media.Imaging.BitmapSource.Create(
-                    w128.Width, w128.Height, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null,
-                    w128.Pixels, w128.Width * 4);
+                    pixels.Width, pixels.Height, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null,
+                    pixels.Pixels, pixels.Width * 4);
                 Log($"barcode decode {format}: {(CameraScanWindow.Decode(bmp) == code ? "ok" : "FAIL " + CameraScanWindow.Decode(bmp))}");
             }
 
@@ -649,10 +649,8 @@ internal static partial class SmokeRunner
             Pump();
             Log($"quick search open deposit: page {vm.SelectedNav?.Key} — selected {(vm.CurrentPage as DepositsViewModel)?.Selected?.Deposit.Number} (expected {deposit.Number})");
 
-            {
-                Log("quick search window: " + new QuickSearchWindow.Probe()
-                    .Show(w, vm, person, Path.Combine(outDir, $"{++n:00}-quick-search.png"), Save));
-            }
+            Log("quick search window: " + new QuickSearchWindow.Probe()
+                .Show(w, vm, person, Path.Combine(outDir, $"{++n:00}-quick-search.png"), Save));
         }
         catch (Exception ex)
         {
@@ -686,9 +684,9 @@ internal static partial class SmokeRunner
                             UpdateService.DownloadAsync(bad, null, CancellationToken.None)).GetAwaiter().GetResult();
                         Log("update tamper: FAIL (accepted wrong hash)");
                     }
-                    catch (InvalidOperationException messageError)
+                    catch (InvalidOperationException ex)
                     {
-                        Log("update tamper: rejected — " + messageError.Message);
+                        Log("update tamper: rejected — " + ex.Message);
                     }
                     File.Delete(path);
                 }
@@ -715,14 +713,14 @@ internal static partial class SmokeRunner
             var script = UpdateService.WriteApplyScript(stand.Id, next, current, work);
             // No relaunch — the stand-in is to be checked, not to pop up.
             File.WriteAllText(script, File.ReadAllText(script).Replace("start \"\" \"" + current + "\"", "rem start"));
-            var sw = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("cmd.exe", "/c \"" + script + "\"")
+            var apply = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("cmd.exe", "/c \"" + script + "\"")
                 { CreateNoWindow = true, UseShellExecute = false })!;
-            var waitedForApp = !sw.WaitForExit(1500);
-            sw.WaitForExit(30000);
+            var waitedForApp = !apply.WaitForExit(1500);
+            apply.WaitForExit(30000);
             // After the apply step, the old name should hold the bytes of the copy that was taken
             // as the new file.
             var replaced = File.ReadAllBytes(current).SequenceEqual(File.ReadAllBytes(Path.Combine(Environment.SystemDirectory, "whoami.exe")));
-            Log($"update apply: waited for app {waitedForApp} — replaced {replaced} — new file removed {!File.Exists(next)} — exit {sw.ExitCode}");
+            Log($"update apply: waited for app {waitedForApp} — replaced {replaced} — new file removed {!File.Exists(next)} — exit {apply.ExitCode}");
             try { Directory.Delete(work, true); } catch { /* ignore */ }
         }
         catch (Exception ex)
@@ -767,16 +765,16 @@ internal static partial class SmokeRunner
         // A new piece with stones and a supplier.
         var pw = new PieceWindow(null);
         pw.Show(); S(pw, "03-piece-empty");
-        var vpm = (PieceEditViewModel)pw.DataContext;
-        vpm.Name = L.IsEnglish ? "Solitaire ring" : "خاتم سوليتير";
-        vpm.Category = vpm.Categories.FirstOrDefault(c => c.Id == cat.Id);
-        vpm.Karat = vpm.Karats.FirstOrDefault(k => k.Id == k21.Id);
-        vpm.GrossWeight = 6.35m; vpm.StonesWeight = 0.25m;
-        vpm.MakingType = vpm.MakingTypes[0]; vpm.MakingValue = 180;
-        vpm.StonesValue = 1500;
-        vpm.Supplier = vpm.Suppliers.FirstOrDefault() ?? "";
-        vpm.Location = L.IsEnglish ? "Showcase 1" : "فاترينة 1";
-        vpm.Brand = "Lazurde";
+        var pvm = (PieceEditViewModel)pw.DataContext;
+        pvm.Name = L.IsEnglish ? "Solitaire ring" : "خاتم سوليتير";
+        pvm.Category = pvm.Categories.FirstOrDefault(c => c.Id == cat.Id);
+        pvm.Karat = pvm.Karats.FirstOrDefault(k => k.Id == k21.Id);
+        pvm.GrossWeight = 6.35m; pvm.StonesWeight = 0.25m;
+        pvm.MakingType = pvm.MakingTypes[0]; pvm.MakingValue = 180;
+        pvm.StonesValue = 1500;
+        pvm.Supplier = pvm.Suppliers.FirstOrDefault() ?? "";
+        pvm.Location = L.IsEnglish ? "Showcase 1" : "فاترينة 1";
+        pvm.Brand = "Lazurde";
         S(pw, "04-piece-filled");
         pw.Close();
 
@@ -784,10 +782,10 @@ internal static partial class SmokeRunner
         // values that were typed in.
         var piece = InventoryService.AddPiece(new Item
         {
-            Name = vpm.Name, CategoryId = cat.Id, KaratId = k21.Id,
+            Name = pvm.Name, CategoryId = cat.Id, KaratId = k21.Id,
             GrossWeight = 6.35m, StonesWeight = 0.25m,
             MakingType = MakingType.PerGram, MakingValue = 180, StonesValue = 1500,
-            CostPerGram = k21.BuyPrice, Location = vpm.Location, Brand = "Lazurde"
+            CostPerGram = k21.BuyPrice, Location = pvm.Location, Brand = "Lazurde"
         });
 
         // The pieces list, narrowed to the new piece.

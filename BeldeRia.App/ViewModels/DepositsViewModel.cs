@@ -16,8 +16,8 @@ public partial class DepositsViewModel : ObservableObject
     public List<Option<int>> Filters { get; } = new()
     {
         new Option<int>(-1, L.T("اللي لسه عندنا")),
-        new Option<int>(0, Display.Of(DepositStatus.Held)), new Option<int>(1, Display.Of(DepositStatus.Ready)),
-        new Option<int>(2, Display.Of(DepositStatus.Returned)), new Option<int>(-2, L.T("الكل")),
+        new Option<int>((int)DepositStatus.Held, Display.Of(DepositStatus.Held)), new Option<int>((int)DepositStatus.Ready, Display.Of(DepositStatus.Ready)),
+        new Option<int>((int)DepositStatus.Returned, Display.Of(DepositStatus.Returned)), new Option<int>(-2, L.T("الكل")),
     };
 
     [ObservableProperty] private Option<int> _filter;

@@ -38,13 +38,13 @@ public partial class InvoicesViewModel : ObservableObject
         // live sale, and the fiscal copy hasn't already been issued.
         CanIssueTax = value != null && value.Type == InvoiceType.Sale && value.Status == InvoiceStatus.Active
             && EInvoiceService.On && Session.Can(Perm.EInvoiceManage)
-            && !TaxDocs.Any(d => d.Doc.Kind == "invoice" && d.Doc.Status != "rejected");
+            && !TaxDocs.Any(d => d.Doc.Kind == "invoice" && d.Doc.Status != EInvoiceService.Rejected);
         HasIdImage = AttachmentService.FullPath(value?.IdImage) != null;
-        // Each move is a tuple: Item1 is printed as the label and Item2 as an amount like
+        // Each move is a tuple: Account is printed as the label and Amount as an amount like
         // 1,250.00.
         var moves = value == null ? [] : SalesService.AccountMovesFor(value.Id);
         AccountsLine = moves.Count == 0 ? ""
-            : L.T("الحسابات: ") + string.Join(L.T("، "), moves.Select(m => $"{m.Item1} {m.Item2:#,0.00}"));
+            : L.T("الحسابات: ") + string.Join(L.T("، "), moves.Select(m => $"{m.Account} {m.Amount:#,0.00}"));
     }
 
     [RelayCommand]
@@ -158,7 +158,7 @@ public partial class InvoicesViewModel : ObservableObject
         if (string.IsNullOrWhiteSpace(reason)) return;
         if (!Dialogs.Confirm(L.T("سيتم إرجاع الذهب للمخزون وعكس كل قيود الفاتورة. متابعة؟"))) return;
         // Decide before voiding whether the sale was actually sent, to mention the credit memo.
-        var sentSale = TaxDocs.Any(d => d.Doc.Kind == "invoice" && d.Doc.Status != "rejected");
+        var sentSale = TaxDocs.Any(d => d.Doc.Kind == "invoice" && d.Doc.Status != EInvoiceService.Rejected);
         if (Guard.Run(() => SalesService.VoidInvoice(Selected!.Id, reason, by)))
         {
             Dialogs.Info(L.T("تم إلغاء الفاتورة وعكس قيودها")

@@ -25,16 +25,16 @@ public sealed record PieceRow(Item Item)
 }
 
 /// <summary>Movement journal row (Out shown as a positive number).</summary>
-public sealed record MovementRow(StockMovement M)
+public sealed record MovementRow(StockMovement Movement)
 {
-    public string KaratName => M.Karat?.Name ?? "";
-    public string ReasonName => Display.Of(M.Reason);
+    public string KaratName => Movement.Karat?.Name ?? "";
+    public string ReasonName => Display.Of(Movement.Reason);
     /// <summary>
     /// Sign of Weight picks the column: positive goes to In, negative to Out negated (-2.5 shows
     /// 2.5), zero to neither.
     /// </summary>
-    public decimal? In => M.Weight > 0 ? M.Weight : null;
-    public decimal? Out => M.Weight < 0 ? -M.Weight : null;
+    public decimal? In => Movement.Weight > 0 ? Movement.Weight : null;
+    public decimal? Out => Movement.Weight < 0 ? -Movement.Weight : null;
 }
 
 /// <summary>Safety limit row with an editable minimum.</summary>

@@ -104,9 +104,9 @@ public partial class PosViewModel : ObservableObject
         // Prefers karat "21", then the first karat. It stays null when no karats exist.
         SelectedKarat = Karats.FirstOrDefault(k => k.Name == "21") ?? Karats.FirstOrDefault();
         StampFee = AppSettings.DefaultStampFee;
-        AccountCash = ln(PaymentMethod.Cash);
-        AccountCard = ln(PaymentMethod.Card);
-        AccountTransfer = ln(PaymentMethod.Transfer);
+        AccountCash = DefaultAccount(PaymentMethod.Cash);
+        AccountCard = DefaultAccount(PaymentMethod.Card);
+        AccountTransfer = DefaultAccount(PaymentMethod.Transfer);
 
         ScaleConnected = ScaleService.Instance.IsConnected;
         ScaleService.Instance.WeightReceived += OnScaleWeight;
@@ -435,7 +435,7 @@ public partial class PosViewModel : ObservableObject
     /// Gives the default account for the method. Returns null when none is set or the default is
     /// not among the active accounts.
     /// </summary>
-    private Account? ln(PaymentMethod m) =>
+    private Account? DefaultAccount(PaymentMethod m) =>
         AccountService.Default(m) is int id ? Accounts.FirstOrDefault(a => a.Id == id) : null;
 
     partial void OnCustomerPhoneChanged(string value)

@@ -311,7 +311,7 @@ public partial class SettingsViewModel : ObservableObject
         if (!_loaded || value is null) return;
         // For "OTHER" the typed currency is kept, since that market carries no currency of its
         // own.
-        if (value.Code != "OTHER") Currency = value.Currency;
+        if (value.Code != Markets.CustomCode) Currency = value.Currency;
         UpdateOnlineHint();
         if (Dialogs.Confirm(L.F("تطبيق الضريبة المقترحة لـ{0}؟\n\n{1}\n\n(يمكنك تعديلها يدوياً بعد ذلك)", value.Name, value.TaxNote), L.T("الضريبة")))
         {

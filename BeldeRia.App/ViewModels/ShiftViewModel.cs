@@ -63,7 +63,7 @@ public partial class ShiftViewModel : ObservableObject
         var p = ShiftService.Preview();
         PeriodText = L.F("الوردية الحالية من {0:yyyy/MM/dd HH:mm} لحد دلوقتي", p.From);
         SummaryItems = p.Summary.Skip(2)
-            .Select(s => new SummaryItem(s.Item1, s.Item2, false)).ToList();
+            .Select(s => new SummaryItem(s.Label, s.Value, false)).ToList();
         Accounts = p.Accounts.Select(a => new CountInput { Id = a.Id, Name = a.Name, Expected = a.Expected }).ToList();
         Karats = p.Karats.Select(k => new CountInput { Id = k.Id, Name = L.F("عيار {0}", k.Name), Expected = k.Expected, Format = "N3" }).ToList();
         History = ShiftService.History(100).Select(s => new ShiftRow(s)).ToList();

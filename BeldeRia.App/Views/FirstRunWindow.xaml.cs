@@ -13,7 +13,7 @@ public partial class FirstRunWindow : Window
     public FirstRunWindow()
     {
         InitializeComponent();
-        MarketBox.ItemsSource = Markets.All.Where(m => m.Code != "OTHER").ToList();
+        MarketBox.ItemsSource = Markets.All.Where(m => m.Code != Markets.CustomCode).ToList();
         // The index refers to the market list after OTHER is removed, so reordering Markets.All
         // changes the default.
         MarketBox.SelectedIndex = L.IsEnglish ? 2 : 0;

@@ -192,18 +192,18 @@ public static class EInvoiceService
         // "inv" and "INV" count as duplicates.
         var fields = new[] { (L.T("الفواتير الضريبية"), invoice), (L.T("الإشعارات الدائنة"), credit),
                              (L.T("فواتير البيع الداخلية"), sale), (L.T("فواتير الشراء"), purchase) }
-            .Select(x => (x.Item1, x.Item2.Trim().ToUpperInvariant())).ToList();
+            .Select(x => (Label: x.Item1, Prefix: x.Item2.Trim().ToUpperInvariant())).ToList();
         foreach (var (label, p) in fields)
             if (p.Length is < 1 or > 8 || !char.IsAsciiLetter(p[0]) || !p.All(char.IsAsciiLetterOrDigit))
                 throw new InvalidOperationException(L.F("بادئة {0} لازم تبدأ بحرف إنجليزي ومن 1 لـ 8 حروف/أرقام", label));
-        if (fields.Select(x => x.Item2).Distinct().Count() != fields.Count)
+        if (fields.Select(x => x.Prefix).Distinct().Count() != fields.Count)
             throw new InvalidOperationException(L.T("كل بادئة لازم تكون مختلفة عن الباقي"));
         // Nothing is written unless all four prefixes pass. Changing a tax prefix changes its
         // counter key, so numbering under the new prefix starts again from 1.
-        AppSettings.Set("EInvPrefix", fields[0].Item2);
-        AppSettings.Set("EInvCreditPrefix", fields[1].Item2);
-        AppSettings.Set("SalePrefix", fields[2].Item2);
-        AppSettings.Set("PurchasePrefix", fields[3].Item2);
+        AppSettings.Set("EInvPrefix", fields[0].Prefix);
+        AppSettings.Set("EInvCreditPrefix", fields[1].Prefix);
+        AppSettings.Set("SalePrefix", fields[2].Prefix);
+        AppSettings.Set("PurchasePrefix", fields[3].Prefix);
     }
 
     // -------- البنود الضريبية --------
